@@ -1,0 +1,50 @@
+namespace SynoNia.Core.Streaming;
+
+public sealed record CaptureSource(
+    int OutputIndex, string DeviceName, int Width, int Height, bool Primary,
+    long WindowHandle = 0, string WindowTitle = "",
+    // Studio channel: named pipe paths for the video and audio feeds.
+    string? StudioVideoPipe = null,
+    string? StudioAudioPipe = null,
+    int Fps = 0,
+    IReadOnlyList<GpuEncodeTrack>? StudioTracks = null)
+{
+    /// <summary>
+    /// An empty track list counts as not encoded, the same as null.
+    /// </summary>
+    public bool IsEncoded => StudioTracks is { Count: > 0 };
+    public bool IsWindow => WindowHandle != 0;
+    public bool IsStudio => StudioVideoPipe != null;
+    /// <summary>
+    /// Builds a new AudioInput on every read, fixed at 48000 Hz, two channels, f32le.
+    /// </summary>
+    public AudioInput? StudioAudio => StudioAudioPipe is not null
+        ? new AudioInput(StudioAudioPipe, 48000, 2, "f32le") : null;
+    /// <summary>
+    /// Studio is checked before window, so a studio source that also carries a window handle still
+    /// gets the studio label. Screens are shown one-based: OutputIndex 0 reads "Screen 1".
+    /// </summary>
+    public string Label => IsStudio
+        ? $"Studio · {Width}×{Height}"
+        : IsWindow
+            ? $"Game window · {WindowTitle} · {Width}×{Height}"
+            : $"Screen {OutputIndex + 1}{(Primary ? " · main" : "")} · {Width}×{Height}";
+
+    public override string ToString() => Label;
+
+    /// <summary>
+    /// OutputIndex -1 marks a source that is not a screen output.
+    /// </summary>
+    public static CaptureSource FromStudio(
+        int width, int height, string videoPipe, string audioPipe, int fps = 60)
+        => new(-1, "studio", width, height, Primary: false,
+            StudioVideoPipe: videoPipe, StudioAudioPipe: audioPipe, Fps: fps);
+}
+
+public enum IngestProtocol { Rtmp, Srt }
+
+public sealed record IngestTarget(IngestProtocol Protocol, string Url, string Secret,
+    TwitchEnhanced.Config? Enhanced = null);
+
+public sealed record AudioInput(string PipePath, int SampleRate, int Channels,
+    string Format = "f32le");
