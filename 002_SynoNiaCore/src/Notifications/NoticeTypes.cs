@@ -1,0 +1,29 @@
+namespace SynoNia.Core.Notifications;
+
+/// <summary>Where a notice comes from. A Discord pop-up is Discord's own notice.</summary>
+public enum NoticeSource
+{
+    Talkie,
+    Discord,
+    DiscordPopup = Discord,
+}
+
+/// <summary>What a notice is about; Info is plain information, Generic anything else.</summary>
+public enum NoticeKind
+{
+    Generic,
+    Info,
+}
+
+/// <summary>The ways a notice gets attention; a card is the in-app banner, a toast the desktop pop-up.</summary>
+[Flags]
+public enum NoticeWays
+{
+    None = 0,
+    Card = 1,
+    Toast = 2,
+    Flash = 4,
+    Banner = Card,
+    DesktopBalloon = Toast,
+    TaskbarFlash = Flash,
+}
