@@ -539,7 +539,7 @@ public static class CheckupRules
     {
         const string Why = "AMD's chipset software carries the power and scheduling drivers for Ryzen. AMD's site cannot be read automatically, so the app shows what is installed and leaves the looking to you: a few times a year is plenty.";
         // Null and empty both count as not installed.
-        string v = d.ChipsetVersion;
+        string? v = d.ChipsetVersion;
         // Even when the software is installed, the row stays Info with a link. With no feed for
         // chipset software, no verdict is ever given.
         return v is not { Length: > 0 }
