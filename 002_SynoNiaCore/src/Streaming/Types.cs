@@ -43,6 +43,8 @@ public sealed record CaptureSource(
 
 public enum IngestProtocol { Rtmp, Srt }
 
+public enum StreamCodec { H264, Hevc, Av1 }
+
 public sealed record IngestTarget(IngestProtocol Protocol, string Url, string Secret,
     TwitchEnhanced.Config? Enhanced = null);
 
