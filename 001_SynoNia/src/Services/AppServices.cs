@@ -117,7 +117,7 @@ public sealed class AppServices
     private DateTimeOffset _lastSteamRead = DateTimeOffset.MinValue;
 
     /// <summary>What the last scan found that was not decided on its own.</summary>
-    public IReadOnlyList<DiscoveredGame> PendingChoices { get; private set; } = Array.Empty<DiscoveredGame>();
+    public IReadOnlyList<DiscoveredGame> PendingChoices { get; set; } = Array.Empty<DiscoveredGame>();
 
     /// <summary>Sources that failed, for the window to show the count.</summary>
     public IReadOnlyList<string> LastScanErrors { get; private set; } = Array.Empty<string>();
@@ -231,6 +231,8 @@ public sealed class AppServices
         // The first tick comes after half a second, then one follows every second. RecoverGameMode
         // runs first, so a tick cannot start game mode on top of changes left by the last run.
         _timer = new System.Threading.Timer(_ => Tick(), null, 500, 1000);
+        // The app and its helpers get GPU priority; the helpers go on the plan's CPUs as it stands.
+        GpuPriority.Start(Log.Log, () => CpuPlan.MelvitraMask);
         _ = Task.Run(() => ReadSteamPlaytime());
         _ = RunStartupScanAsync();
         // The checkup and the ffmpeg check are put off, so startup is not held up by them.
@@ -256,6 +258,7 @@ public sealed class AppServices
         // can start it again in between.
         lock (_gate)
         { try { if (GameMode.Active) GameMode.End(); } catch { } }
+        try { Gpu.Dispose(); } catch { }
         Log.Log("stopped");
     }
 

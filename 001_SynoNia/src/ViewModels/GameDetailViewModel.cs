@@ -150,9 +150,9 @@ public partial class GameDetailViewModel : ObservableObject, IDisposable
         VerdictDetail = v.Detail;
         VerdictBrush = v.Kind switch
         {
-            VerdictKind.Healthy or VerdictKind.QuietDesktop or VerdictKind.Standby => ArtLoader.Brush("MelvitraAccent"),
-            VerdictKind.Mixed => ArtLoader.Brush("MelvitraDanger"),
-            VerdictKind.OtherCcd => ArtLoader.Brush("MelvitraWarn"),
+            VerdictKind.Pinned or VerdictKind.OnVCache or VerdictKind.AllVCache => ArtLoader.Brush("MelvitraAccent"),
+            VerdictKind.Split => ArtLoader.Brush("MelvitraDanger"),
+            VerdictKind.OnOtherDie => ArtLoader.Brush("MelvitraWarn"),
             _ => ArtLoader.Brush("MelvitraMuted"),
         };
 

@@ -5,7 +5,7 @@ namespace SynoNia.Views;
 public partial class CpuInfoPage : UserControl
 {
     /// <summary>
-    /// Loads the paired XAML, which declares no content of its own.
+    /// Loads the paired XAML, which binds the CPU's dies and live readings.
     /// </summary>
     public CpuInfoPage() => InitializeComponent();
 }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using SynoNia.Core.Streaming.TwitchEnhanced;
+using static SynoNia.Core.Streaming.TwitchEnhanced;
 using Vortice.DXGI;
 
 namespace SynoNia.Win32;
@@ -46,11 +46,11 @@ public static class MachineFacts
                         driver = $"{version >> 48 & 0xFFFF}.{version >> 32 & 0xFFFF}.{version >> 16 & 0xFFFF}.{version & 0xFFFF}";
 
                     gpus.Add(new Gpu(
-                        Name: description.Description,
+                        Model: description.Description,
                         VendorId: description.VendorId,
                         DeviceId: description.DeviceId,
-                        VramBytes: (ulong)description.DedicatedVideoMemory,
-                        SharedBytes: (ulong)description.SharedSystemMemory,
+                        DedicatedMemory: (ulong)description.DedicatedVideoMemory,
+                        SharedMemory: (ulong)description.SharedSystemMemory,
                         DriverVersion: driver));
                 }
             }
@@ -105,16 +105,16 @@ public static class MachineFacts
 
         return new Machine(
             PhysicalCores: cores,
-            LogicalProcessors: Environment.ProcessorCount,
+            LogicalCores: Environment.ProcessorCount,
             CpuMhz: cpuMhz,
             CpuName: cpuName,
-            MemoryTotalBytes: memory.TotalPhys,
-            MemoryFreeBytes: memory.AvailPhys,
+            MemoryTotal: memory.TotalPhys,
+            MemoryFree: memory.AvailPhys,
             Gpus: gpus,
             OsVersion: "10.0",
-            OsBuildNumber: buildNumber,
-            os,
-            OsUbr: build,
+            WindowsBuild: buildNumber,
+            WindowsRelease: os,
+            WindowsRevision: build,
             WindowsGameBarEnabled: Dword(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled") is { } gameBar ? gameBar != 0 : null,
             GameDvrEnabled: Dword(Registry.CurrentUser, @"System\GameConfigStore", "GameDVR_Enabled") is { } legacy ? legacy != 0 : null,
             AutoGameModeEnabled: Dword(Registry.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled") is { } auto ? auto != 0 : null,

@@ -11,8 +11,12 @@ namespace SynoNia.Win32;
 /// GPU memory from "GPU Adapter Memory". There is no total counter for GPU memory; the
 /// total comes from the driver's registry (ReadVramTotal), never a hardcoded number.
 /// </summary>
-public sealed partial class PdhCounterSource : ICounterSource
+public sealed partial class PdhCounterSource : ICounterSource, IDisposable
 {
+    // The game page, the CPU page and the status bar sample from their own threads at once; the
+    // previous samples are read and replaced under this lock.
+    private readonly object _gate = new();
+
     private readonly PerformanceCounterCategory? _cpu;
     private readonly PerformanceCounterCategory? _gpu;
     private long? _vramTotal;
@@ -58,6 +62,11 @@ public sealed partial class PdhCounterSource : ICounterSource
 
     /// <summary>One row per logical processor: load, parking state and frequency-scaled load.</summary>
     public IReadOnlyList<CpuCounterRow> ReadCpus()
+    {
+        lock (_gate) return ReadCpusLocked();
+    }
+
+    private IReadOnlyList<CpuCounterRow> ReadCpusLocked()
     {
         if (!Available || _cpu is null)
             return [];
@@ -114,6 +123,17 @@ public sealed partial class PdhCounterSource : ICounterSource
             rows.Add(new CpuCounterRow(cpu, pct, isParked, adjustedLoadPct));
         }
         return rows;
+    }
+
+    /// <summary>Stops the readings: later reads report no CPU rows.</summary>
+    public void Dispose()
+    {
+        lock (_gate)
+        {
+            Available = false;
+            _prev.Clear();
+            _prevPerf.Clear();
+        }
     }
 
     public (long UsedBytes, long TotalBytes) ReadRam()

@@ -1,3 +1,4 @@
+using System.IO;
 using SynoNia.Core.Telemetry;
 
 namespace SynoNia.Win32;

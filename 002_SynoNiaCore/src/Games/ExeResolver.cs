@@ -119,7 +119,7 @@ public static class ExeResolver
     };
 
     /// <summary>Files that sit next to the game exe.</summary>
-    private static readonly string[] GameNeighbours =
+    internal static readonly string[] GameNeighbours =
     {
         "steam_api64.dll", "steam_api.dll", "unityplayer.dll", "gameassembly.dll",
         "d3d12core.dll", "eossdk-win64-shipping.dll", "xgameruntime.dll"
