@@ -192,7 +192,7 @@ public sealed class CheckupService
                     }
                     return null;
 
-                case CheckAction.InformOnly:
+                case CheckAction.AdminCheck:
                     if (item.Id == "boottweaks")
                     {
                         // Re-read and show what is set now; a change since the last check
@@ -206,7 +206,7 @@ public sealed class CheckupService
                     }
                     return null;
 
-                case CheckAction.Apply:
+                case CheckAction.Fix:
                     var error = await ApplyAsync(item.Id);
                     // Checks again even after a failed fix, so the screen reflects what actually
                     // happened.

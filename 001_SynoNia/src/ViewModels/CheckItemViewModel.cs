@@ -37,7 +37,7 @@ public partial class CheckItemViewModel : ObservableObject
     public string ActionLabel => Item.ActionLabel + (Item.NeedsAdmin ? " (admin)" : "");
     public string ActionNote => Item.NeedsReboot ? "Takes effect after a restart." : "";
     public bool CanUndo => Item.CanUndo;
-    public bool IsPrimaryAction => Item.Action == CheckAction.Restore;
+    public bool IsPrimaryAction => Item.Action == CheckAction.Fix;
 
     public IReadOnlyList<string> Details => Item.Details;
     public bool HasDetails => Item.Details.Count > 0;
@@ -46,18 +46,18 @@ public partial class CheckItemViewModel : ObservableObject
     /// </summary>
     public System.Windows.Media.Brush StateBrush => ArtLoader.Brush(Item.Ignored ? "MelvitraMuted" : Item.State switch
     {
-        CheckState.Pass => "MelvitraAccent",
-        CheckState.Attention => "MelvitraWarn",
-        CheckState.Problem => "MelvitraDanger",
+        CheckState.Ok => "MelvitraAccent",
+        CheckState.Tip => "MelvitraWarn",
+        CheckState.Attention => "MelvitraDanger",
         _ => "MelvitraMuted",
     });
 
     public string StateText => Item.Ignored ? "ignored" : Item.State switch
     {
-        CheckState.Pass => "fine",
+        CheckState.Ok => "fine",
         CheckState.Info => "for your information",
-        CheckState.Attention => "tip",
-        CheckState.Problem => "look at this",
+        CheckState.Tip => "tip",
+        CheckState.Attention => "look at this",
         _ => "unknown",
     };
 
@@ -86,8 +86,8 @@ public partial class CheckItemViewModel : ObservableObject
     /// <summary>
     /// Clears crashes for the service as a whole, not just for this item.
     /// </summary>
-    [RelayCommand] private void Clear() => _svc.ClearCrashes(hide: true);
-    [RelayCommand] private void Unclear() => _svc.ClearCrashes(hide: false);
+    [RelayCommand] private void Clear() => _svc.ClearCrashes(clear: true);
+    [RelayCommand] private void Unclear() => _svc.ClearCrashes(clear: false);
 
     [RelayCommand]
     private void OpenTool()

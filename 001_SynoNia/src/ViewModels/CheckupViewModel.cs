@@ -79,10 +79,10 @@ public partial class CheckupViewModel : ObservableObject, IDisposable
         if (results.Count == 0) return;
         // Ignored checks count as fine whatever their state, and are left out of every other
         // count.
-        var pass = results.Count(r => r.Ignored || r.State is CheckState.Ok or CheckState.Notice);
-        var tip = results.Count(r => !r.Ignored && r.State == CheckState.Recommend);
-        var bad = results.Count(r => !r.Ignored && r.State == CheckState.Problem);
-        var unsure = results.Count(r => !r.Ignored && r.State == CheckState.Unsure);
+        var pass = results.Count(r => r.Ignored || r.State is CheckState.Ok or CheckState.Info);
+        var tip = results.Count(r => !r.Ignored && r.State == CheckState.Tip);
+        var bad = results.Count(r => !r.Ignored && r.State == CheckState.Attention);
+        var unsure = results.Count(r => !r.Ignored && r.State == CheckState.Unknown);
         // Empty counts become null and are filtered out, e.g. 12 ok, 1 tip, 0 problems, 2 unsure
         // gives "12 fine  ·  1 tip  ·  2 not checked".
         Summary = string.Join("  ·  ", new[]

@@ -3,8 +3,8 @@ using System.Security;
 
 namespace SynoNia.Win32;
 
-/// <summary>Whether the display stack runs hardware-accelerated GPU scheduling,
-/// and whether hardware page flips are active with it.
+/// <summary>Whether the display stack supports hardware-accelerated GPU scheduling,
+/// and whether it is switched on.
 ///
 /// Read through the WDDM 2.7 caps query: enumerate every adapter, ask each, and
 /// report a feature as on when any adapter that answers has it on.</summary>
@@ -16,8 +16,8 @@ public static class Hags
     [DllImport("gdi32.dll")] private static extern int D3DKMTQueryAdapterInfo(ref QueryAdapterInfo q);
     [DllImport("gdi32.dll")] private static extern int D3DKMTCloseAdapter(ref CloseAdapter c);
 
-    /// <summary>(scheduling, page flips) — each null when no adapter answers, so
-    /// the dashboard can say so rather than guess.</summary>
+    /// <summary>(scheduling supported, scheduling enabled) — each null when no adapter
+    /// answers, so the dashboard can say so rather than guess.</summary>
     public static (bool? Scheduling, bool? Flips) Read()
     {
         var hdr = new EnumAdapters2();
@@ -42,8 +42,8 @@ public static class Hags
                 {
                     found = true;
                     int caps = Marshal.ReadInt32(buf);
-                    // Bit 0 is read as scheduling on and bit 1 as page flips on. Flips count only
-                    // when the same adapter also has bit 0 set.
+                    // WDDM 2.7 caps: bit 0 is "scheduling supported", bit 1 "scheduling enabled";
+                    // the second (Flips) counts only when the same adapter also has bit 0 set.
                     any |= (caps & 1) != 0;
                     flips |= (caps & 1) != 0 && (caps & 2) != 0;
                 }
