@@ -1,12 +1,25 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 
 namespace SynoNia.Core.Streaming;
 
 /// <summary>
 /// The information each event kind carries. For anonymous gifts and cheers
-/// the parser puts "Anonymous" in place of the user name.
+/// the parser puts "Anonymous" in place of the user name. The "kind" property names the event
+/// in JSON, so an event reaches the studio's overlays with its fields.
 /// </summary>
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "kind")]
+[JsonDerivedType(typeof(FollowEvent), "follow")]
+[JsonDerivedType(typeof(SubEvent), "sub")]
+[JsonDerivedType(typeof(GiftEvent), "gift")]
+[JsonDerivedType(typeof(ResubEvent), "resub")]
+[JsonDerivedType(typeof(CheerEvent), "cheer")]
+[JsonDerivedType(typeof(RaidEvent), "raid")]
+[JsonDerivedType(typeof(ChatEvent), "chat")]
+[JsonDerivedType(typeof(ChatDeleteEvent), "chatDelete")]
+[JsonDerivedType(typeof(ChatClearEvent), "chatClear")]
+[JsonDerivedType(typeof(ChatClearUserEvent), "chatClearUser")]
 public abstract record TwitchEvent;
 
 public sealed record FollowEvent(string User) : TwitchEvent;

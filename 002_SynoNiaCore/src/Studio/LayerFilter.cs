@@ -20,3 +20,14 @@ public sealed class FilterPreset
     public string Name { get; set; } = "";
     public List<LayerFilter> Filters { get; set; } = [];
 }
+
+/// <summary>Filters copied from one layer, to paste on another; shared by every layer card.</summary>
+public static class FilterClipboard
+{
+    public static List<LayerFilter> Filters { get; set; } = [];
+
+    public static bool HasFilters => Filters.Count > 0;
+
+    /// <summary>Copies of the copied filters, so pasting twice never shares a filter.</summary>
+    public static List<LayerFilter> Paste() => Filters.Select(f => f.Copy()).ToList();
+}
