@@ -84,7 +84,7 @@ public sealed class StudioHost : IDisposable
     /// the same exe, second argv. One app, two jobs.
     /// </summary>
     public static string EnginePath =>
-        Environment.ProcessPath ?? System.IO.Path.Combine(AppContext.BaseDirectory, "VELLETOR.exe");
+        Environment.ProcessPath ?? System.IO.Path.Combine(AppContext.BaseDirectory, "SynoNia.exe");
 
     /// <summary>Talkie's process, reported to the engine for its audio.</summary>
     public int TalkiePid
@@ -437,7 +437,7 @@ public sealed class StudioHost : IDisposable
                             {
                                 // A malformed list is dropped, but listeners are still told so
                                 // they can refresh.
-                                var list = System.Text.Json.JsonSerializer.Deserialize<List<CameraControlInfo>>(ev.Event["controls:".Length..]) ?? new();
+                                var list = System.Text.Json.JsonSerializer.Deserialize<List<CameraControlInfo>>(ev.Event["controls:".Length..], StudioWire.Options) ?? new();
                                 lock (_states) { _controls[ev.SourceId] = list; }
                             }
                             catch { }

@@ -10,6 +10,7 @@ using Format = Vortice.DXGI.Format;
 using Format9 = Vortice.Direct3D9.Format;
 using PresentParameters = Vortice.Direct3D9.PresentParameters;
 using QueryType = Vortice.Direct3D11.QueryType;
+using SharedResourceFlags = Vortice.Direct3D11.SharedResourceFlags;
 using SwapEffect = Vortice.Direct3D9.SwapEffect;
 using Usage9 = Vortice.Direct3D9.Usage;
 
@@ -152,6 +153,17 @@ public sealed partial class StudioPreview : IDisposable
         // D3D9 objects go first, since they open the D3D11 texture released on the next line.
         _surface9.Dispose(); _texture9.Dispose(); _device9.Dispose(); _d3d9.Dispose();
         _done.Dispose(); _local.Dispose(); _mutex.Dispose(); _shared.Dispose(); _ctx.Dispose(); _device.Dispose();
+    }
+
+    /// <summary>
+    /// Takes the keyed mutex within the wait. Only S_OK means it is held: a timeout (WAIT_TIMEOUT)
+    /// or an abandoned mutex is a success code too, which the wrapper's AcquireSync does not pass
+    /// on, so IDXGIKeyedMutex::AcquireSync (vtable slot 8) is called directly.
+    /// </summary>
+    private static unsafe bool TryAcquire(IDXGIKeyedMutex mutex, ulong key, uint milliseconds)
+    {
+        var acquire = (delegate* unmanaged[Stdcall]<nint, ulong, uint, int>)(*(void***)mutex.NativePointer)[8];
+        return acquire(mutex.NativePointer, key, milliseconds) == 0;
     }
 
     [DllImport("user32")] private static extern nint GetDesktopWindow();

@@ -7,7 +7,7 @@ namespace SynoNia.ViewModels;
 public partial class SceneRow : ObservableObject
 {
     [ObservableProperty]
-    private string dropHint = ""; // Reorder indicator drawn by DropHintConverter ("", "Above", "Below", "Into")
+    private string dropHint = ""; // Reorder indicator drawn by DropHintConverter ("", "above", "below", "into")
 
     public SceneRow(string id, string name)
     {
@@ -41,6 +41,8 @@ public partial class LayerRow : ObservableObject
 
     public string ItemId { get; }
     public string SourceId { get; }
+    /// <summary>The folder the row's item is in; empty at the top level and on folder rows.</summary>
+    public string? FolderId { get; set; }
     [ObservableProperty]
     private string name;
     [ObservableProperty]
@@ -67,7 +69,7 @@ public partial class LayerRow : ObservableObject
     [ObservableProperty]
     private bool collapsed;      // Children hidden
     [ObservableProperty]
-    private string dropHint = ""; // Reorder indicator drawn by DropHintConverter ("", "Above", "Below", "Into")
+    private string dropHint = ""; // Reorder indicator drawn by DropHintConverter ("", "above", "below", "into")
 
     /// <summary>
     /// Left margin grows 18 units per nesting level, e.g. depth 2 gives a left inset of 36.

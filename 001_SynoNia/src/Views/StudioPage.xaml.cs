@@ -137,7 +137,7 @@ public partial class StudioPage : UserControl
         if (e.Key is Key.Enter or Key.Escape)
             if (sender is TextBox { DataContext: LayerRow row } d)
             {
-                Vm?.FinishLayerRename(row, commit: e.Key == Key.Enter);
+                Vm?.FinishLayerRename(row, cancel: e.Key == Key.Escape);
                 e.Handled = true;
             }
     }
@@ -147,7 +147,7 @@ public partial class StudioPage : UserControl
         // The IsRenaming check stops a second finish after a key has already ended the rename and
         // focus then moves away.
         if (sender is TextBox { DataContext: LayerRow { IsRenaming: true } row })
-            Vm?.FinishLayerRename(row, commit: false);
+            Vm?.FinishLayerRename(row, cancel: true);
     }
 
     private void Layers_KeyDown(object sender, KeyEventArgs e)
