@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http;
 using SynoNia.Core.Games;
 using SynoNia.Core.Streaming;
 using SynoNia.Streaming;
@@ -159,10 +160,10 @@ public sealed class StreamService : IDisposable
         if (!ff.Flv) throw new InvalidOperationException("This FFmpeg cannot send RTMP, which Twitch needs.");
 
         var bandwidth = Profile.TwitchTestStream;
-        var ingest = await Twitch.PrepareAsync(title, game, betweenStreams: !bandwidth);
+        var ingest = await Twitch.PrepareAsync(title, game, setChannel: !bandwidth);
         // A bandwidth test sends to the same ingest with the query appended to the stream key.
-        // betweenStreams above is false for a test, so the channel info is not prepared as if
-        // between streams.
+        // setChannel above is false for a test, so the channel's title and category are left as
+        // they are.
         if (bandwidth) ingest = ingest with { Secret = ingest.Secret + "?bandwidthtest=true" };
 
         // Twitch Enhanced Broadcasting, the more reliable way to stream even on a normal connection: extra quality
@@ -183,7 +184,8 @@ public sealed class StreamService : IDisposable
             var url = config.PublishUrl(true) ?? throw new InvalidOperationException("Twitch Enhanced Broadcasting: Twitch gave no address to send to.");
 
             // The stream then goes out at the top rung's shape, which is what the encoder is set up for.
-            var video = config.Video[0];
+            var video = config.Video.FirstOrDefault() ?? throw new InvalidOperationException("Twitch Enhanced Broadcasting: "
+                + (config.StatusText.Length > 0 ? config.StatusText : "Twitch offers no tracks for this stream."));
             _s.Log.Log("stream: Twitch Enhanced Broadcasting: " + config.Summary()
                 + (config.Status == TwitchEnhanced.Result.Warning ? $" · warning: {config.StatusText}" : ""));
             LastEnhanced = config.Summary();
@@ -564,7 +566,7 @@ public sealed class StreamService : IDisposable
             _liveKey = key;
         }
 
-        LiveOn = Core.Streaming.Destination.VelleTor;
+        LiveOn = Core.Streaming.Destination.Site;
         IsTest = false;
         if (coStream is not null)
             _s.Log.Log($"stream: co-streaming into {coStream.Slug} ({coStream.Owner})");
@@ -630,7 +632,7 @@ public sealed class StreamService : IDisposable
         var target = await _s.Talkie.StreamStartAsync(voice.ChannelId);
         _talkieChannel = voice.ChannelId;
         TalkieRoom = voice.Room;
-        LiveOn = Core.Streaming.Destination.VelleTorTalkie;
+        LiveOn = Core.Streaming.Destination.Talkie;
         IsTest = false;
         IsPrivateLive = false;
         CoStreamingWith = null;

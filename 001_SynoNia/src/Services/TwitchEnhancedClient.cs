@@ -8,8 +8,8 @@ using System.Text.Json.Nodes;
 using SynoNia.Core;
 using SynoNia.Core.Storage;
 using SynoNia.Core.Streaming;
-using SynoNia.Storage;
 using SynoNia.Streaming;
+using SynoNia.Streaming.Twitch;
 using SynoNia.Win32;
 using static SynoNia.Core.Streaming.TwitchEnhanced;
 
@@ -35,7 +35,7 @@ public static class TwitchEnhancedClient
         void Say(string s) { lines.Add(s); say(s); }
         try
         {
-            using var store = DataStore.OpenReadOnly(DataFolders.Resolve());
+            using var store = new FolderDocs(DataFolders.Resolve(), readOnly: true);
             var profile = new StreamStore(store, protect: true).Load();
             var tokenJson = StreamStore.Unprotect(profile.TwitchEnc);
             var tokens = tokenJson.Length > 0 ? JsonSerializer.Deserialize<TwitchTokens>(tokenJson) : null;
@@ -106,7 +106,7 @@ public static class TwitchEnhancedClient
     {
         var version = Edition.DisplayVersion(typeof(TwitchEnhancedClient).Assembly.GetName().Version ?? new Version(0, 0, 0));
         var body = TwitchEnhanced.BuildRequest(streamKey, MachineFacts.Read(), wish, version, Codecs);
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://ingest.twitch.tv/api/v3/GetClientConfiguration");
+        using var req = new HttpRequestMessage(HttpMethod.Post, TwitchClient.IngestBase + "/api/v3/GetClientConfiguration");
         req.Content = new StringContent(body, Encoding.UTF8, "application/json");
         using var res = await http.SendAsync(req, ct);
         var answer = await res.Content.ReadAsStringAsync(ct);
@@ -255,7 +255,7 @@ public static class TwitchEnhancedClient
         void Say(string s) { lines.Add(s); say(s); }
         try
         {
-            using var store = DataStore.OpenReadOnly(DataFolders.Resolve());
+            using var store = new FolderDocs(DataFolders.Resolve(), readOnly: true);
             var profile = new StreamStore(store, protect: true).Load();
             var tokenJson = StreamStore.Unprotect(profile.TwitchEnc);
             var tokens = tokenJson.Length > 0 ? JsonSerializer.Deserialize<TwitchTokens>(tokenJson) : null;
@@ -281,9 +281,8 @@ public static class TwitchEnhancedClient
             // ordinary text.
             var secrets = config.Endpoints.Select(e => e.Authentication ?? "").Append(key).Append(config.ConfigId).Where(x => x.Length >= 4).ToList();
             string Scrub(string s) { foreach (var x in secrets) s = s.Replace(x, "***", StringComparison.Ordinal); return s; }
-            // The bandwidth-test flag is appended with "&", so it assumes the publish URL already
-            // has a query string.
-            var target = localFile is null ? publishTo + "&bandwidthtest=true" : Path.GetFullPath(localFile);
+            // The bandwidth-test flag joins the publish URL's query, or starts one.
+            var target = localFile is null ? publishTo + (publishTo.Contains('?') ? "&" : "?") + "bandwidthtest=true" : Path.GetFullPath(localFile);
             // testsrc2 at the first track's own resolution and frame rate, read in real time.
             var resolution = config.Video[0]; var fps = (int)Math.Round(resolution.Fps);
             string[] picture = ["-re", "-f", "lavfi", "-i", $"testsrc2=size={resolution.Width}x{resolution.Height}:rate={fps},format=nv12"];

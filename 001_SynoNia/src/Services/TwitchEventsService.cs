@@ -1,5 +1,6 @@
 using SynoNia.Core.Streaming;
 using SynoNia.Core.Studio;
+using SynoNia.Streaming.Twitch;
 
 namespace SynoNia.Services;
 
@@ -81,8 +82,8 @@ public sealed class TwitchEventsService : IDisposable
 
                 var cts = new CancellationTokenSource();
                 _run = cts;
-                var client = new TwitchEventClient(() => new ClientSocket(), _http, ClientId,
-                    ct => _twitch.AccessTokenAsync(ct), want.UserId, alerts, chat);
+                var client = new TwitchEventClient(() => new System.Net.WebSockets.ClientWebSocket(), _http, ClientId,
+                    ct => _twitch.AccessTokenAsync(ct), want.UserId, alerts, chat, TwitchClient.HelixBase, TwitchClient.EventSubUrl);
                 client.Event += e => _s.Studio.SendOverlayEvent(e);
                 client.State += s => SetState(s == "connected" ? "Listening to Twitch: alerts and chat show live." : "Twitch: " + s);
                 _s.Log.Log($"twitch events: listening (alerts {alerts}, chat {chat})");

@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text.Json;
 using SynoNia.Core.Streaming;
 using SynoNia.Streaming;
+using SynoNia.Streaming.Twitch;
 
 namespace SynoNia.Services;
 
@@ -194,18 +195,20 @@ public sealed class TwitchService
         // The key and ingest address are fetched each time and never stored.
         var key = await _client.GetStreamKeyAsync(access, P.TwitchUserId, ct);
         var url = await _client.IngestUrlAsync(ct);
-        return new IngestTarget(IngestProtocol.RTMP, url, key);
+        return new IngestTarget(IngestProtocol.Rtmp, url, key);
     }
 
     /// <summary>Asks Twitch for the enhanced broadcasting configuration that matches what is wished for.</summary>
     public async Task<TwitchEnhanced.Config> EnhancedConfigAsync(TwitchEnhanced.Wish wish, CancellationToken ct = default)
     {
         var access = await AccessAsync(ct);
+        // Twitch's request is authenticated with the stream key, as Probe and BandwidthTest send it.
+        var key = await _client.GetStreamKeyAsync(access, P.TwitchUserId, ct);
         // A separate client with the same timeout and user agent as the shared one, disposed when
         // the call ends.
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("MELVITRA-HQ/" + (typeof(TwitchService).Assembly.GetName().Version?.ToString(3) ?? "0"));
-        var (config, _) = await TwitchEnhancedClient.AskAsync(http, access, wish, ct);
+        var (config, _) = await TwitchEnhancedClient.AskAsync(http, key, wish, ct);
         return config;
     }
 

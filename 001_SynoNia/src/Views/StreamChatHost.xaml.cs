@@ -44,8 +44,8 @@ public partial class StreamChatHost : UserControl
     private MainViewModel? Vm => (Window.GetWindow(this) as FrameworkElement)?.DataContext as MainViewModel;
 
     /// <summary>
-    /// Resolves the channel to use: 1) the one the user typed this session, 2) the saved Twitch
-    /// name, 3) the Twitch login of the stream profile.
+    /// Resolves the channel to use: 1) the one the user typed this session, 2) the Twitch login of
+    /// the stream profile, 3) the saved Twitch name.
     /// </summary>
     private string ResolvedChannel
     {
@@ -55,12 +55,13 @@ public partial class StreamChatHost : UserControl
                 return _currentChannel;
             try
             {
-                var saved = App.Services.Stream.Twitch.Name;
-                if (!string.IsNullOrWhiteSpace(saved))
-                    return saved;
+                // The login is the channel's address; the display name can hold letters an address cannot.
                 var login = App.Services.Stream.Profile.TwitchLogin;
                 if (!string.IsNullOrWhiteSpace(login))
                     return login;
+                var saved = App.Services.Stream.Twitch.Name;
+                if (!string.IsNullOrWhiteSpace(saved))
+                    return saved;
             }
             catch { }
             // Any failure reading the stream services is treated the same as having no channel.

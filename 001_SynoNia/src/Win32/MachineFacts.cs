@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using SynoNia.Core.Streaming.TwitchEnhanced;
+using static SynoNia.Core.Streaming.TwitchEnhanced;
 using Vortice.DXGI;
 
 namespace SynoNia.Win32;
