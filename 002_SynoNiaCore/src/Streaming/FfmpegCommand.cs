@@ -27,7 +27,8 @@ public static class FfmpegCommand
         var fps = source.IsStudio && source.Fps > 0 ? source.Fps : StreamRates.CleanFps(settings.Fps);
         var enhanced = target.Enhanced is { Video.Count: > 0 } ? target.Enhanced : null;
         var gpu = settings.Encoder != StreamEncoder.X264;
-        var sameSize = source.Width == settings.Width && source.Height == settings.Height;
+        // The studio already draws at the size to send (its canvas's shape); a screen is scaled to the output.
+        var sameSize = source.IsStudio || source.Width == settings.Width && source.Height == settings.Height;
         // ddagrab and gfxcapture hand over frames on the graphics card, which a GPU encoder takes
         // as they are; scaling, x264 and the Enhanced split need them in memory.
         var download = !gpu || !sameSize || enhanced is not null;
