@@ -8,11 +8,13 @@ public enum NoticeSource
     DiscordPopup = Discord,
 }
 
-/// <summary>What a notice is about; Info is plain information, Generic anything else.</summary>
+/// <summary>What a notice is about: a message from someone, a call, plain information, or anything else (Generic).</summary>
 public enum NoticeKind
 {
     Generic,
     Info,
+    Message,
+    Call,
 }
 
 /// <summary>The ways a notice gets attention; a card is the in-app banner, a toast the desktop pop-up.</summary>
