@@ -367,6 +367,7 @@ public sealed class DiscordView
             if (parsed.Count == 0 || parsed.SequenceEqual(_hide)) return;
             _hide = parsed;
             // The raw text is saved, and LoadHideList parses it again at the next start.
+            Directory.CreateDirectory(Path.GetDirectoryName(CachePath)!);
             File.WriteAllText(CachePath, text);
             _s.Log.Log($"discord: hide list from valnovia.com ({parsed.Count} rules)");
             RefreshLook();

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using SynoNia.Core.Streaming;
 using SynoNia.Core.Talkie;
 using SynoNia.Streaming;
