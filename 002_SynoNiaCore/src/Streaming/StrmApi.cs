@@ -5,12 +5,6 @@ using System.Text.Json.Nodes;
 
 namespace SynoNia.Core.Streaming;
 
-/// <summary>The site turned a call down, or could not be reached; Status is the HTTP status, 0 without one.</summary>
-public sealed class StrmApiException(string message, int status = 0) : Exception(message)
-{
-    public int Status { get; } = status;
-}
-
 /// <summary>
 /// The site's client: sign-in, a stream's start and stop, who is live, and feedback. The site's
 /// address is the profile's Server setting; the stream key is the account's token.
