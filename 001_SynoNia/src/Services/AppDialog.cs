@@ -9,10 +9,10 @@ namespace SynoNia.Services;
 // One WPF-UI message box for the whole app. The result is true only when the primary button is pressed.
 public static class AppDialog
 {
-    public static async Task<bool> AskAsync(string title, string text, string yes = "Yes", string no = "Cancel")
+    public static async Task<bool> AskAsync(string title, string text, string primaryText = "Yes", string secondaryText = "Cancel")
     {
         // Closing the box or pressing the close button both count as false.
-        return await Build(title, text, yes, no).ShowDialogAsync() == MessageBoxResult.Primary;
+        return await Build(title, text, primaryText, secondaryText).ShowDialogAsync() == MessageBoxResult.Primary;
     }
 
     public static async Task TellAsync(string title, string text, string ok = "OK")

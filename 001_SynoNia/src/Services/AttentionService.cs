@@ -46,7 +46,7 @@ public sealed class AttentionService
     /// <summary>Raises a notice as a banner, a popup, a taskbar flash and a sound, as decided for
     /// it. A quiet notice, or one while Talkie is busy, makes no sound; popups of one source come
     /// at most every three seconds.</summary>
-    public void Raise(Notice notice, Action open, bool quiet = false)
+    public void Raise(Notice notice, Action onActivate, bool quiet = false)
     {
         // Folded in before anything else so a busy Talkie silences every notice, Discord ones
         // included.
@@ -75,7 +75,7 @@ public sealed class AttentionService
         var title = (notice.Source == NoticeSource.Talkie ? "TALKIE" : "DISCORD") + " · " +
             (notice.Title.Length > 0 ? notice.Title : "New message");
         if (ways.HasFlag(NoticeWays.Banner))
-            main.ShowNotice(new NoticeItem(notice.Source, title, notice.Body, open));
+            main.ShowNotice(new NoticeItem(notice.Source, title, notice.Body, onActivate));
         if (ways.HasFlag(NoticeWays.DesktopBalloon))
         {
             var now = DateTime.UtcNow;
@@ -84,7 +84,7 @@ public sealed class AttentionService
             if (!_lastPopup.TryGetValue(notice.Source, out var last) || now - last > TimeSpan.FromSeconds(3))
             {
                 _lastPopup[notice.Source] = now;
-                App.ShowPopup(title, notice.Body, open);
+                App.ShowPopup(title, notice.Body, onActivate);
             }
         }
         if (ways.HasFlag(NoticeWays.TaskbarFlash))

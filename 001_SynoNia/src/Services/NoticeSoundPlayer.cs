@@ -1,3 +1,4 @@
+using System.IO;
 using System.Media;
 using System.Runtime.InteropServices;
 using SynoNia.Core.Notifications;

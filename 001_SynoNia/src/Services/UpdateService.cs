@@ -73,7 +73,7 @@ public sealed class UpdateService : IDisposable
             var m = UpdateManifest.Parse(json);
             var d = UpdateDecision.Decide(CurrentVersion, m, dryRun: false,
                 autoUpdateEnabled: _s.Settings.AutoUpdate,
-                streamActive: false,
+                streamActive: StreamIsLive(),
                 currentBetaNumber: Edition.BetaNumber);
             _s.Log.Log("update check: " + d.Reason);
             switch (d.Action)
@@ -353,6 +353,8 @@ public sealed class UpdateService : IDisposable
     public void Dispose()
     {
         try { _s.Stream.Changed -= OnStreamChanged; } catch { }
+        try { _s.Talkie.VoiceChanged -= OnStreamChanged; } catch { }
+        try { _s.Discord.Changed -= OnStreamChanged; } catch { }
         _timer?.Dispose();
         _http.Dispose();
     }
