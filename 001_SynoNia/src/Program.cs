@@ -55,7 +55,8 @@ public static class Program
             return Storage.MigrationCheck.Run(full,
                 new Version(v.Major, v.Minor, v.Build), Console.WriteLine).Count == 0 ? 0 : 1;
         }
-        // The enhanced client's own proof, run against a recorded capture file.
+        // The enhanced client's own proof: it encodes a test picture with the ffmpeg.exe given
+        // (ffprobe is taken from beside it) and checks the tracks it wrote.
         if (args.Length > 1 && args[0] == "--teb-selftest")
         {
             AttachConsole(-1);
