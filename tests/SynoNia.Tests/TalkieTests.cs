@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using SynoNia.Core.Notifications;
 using SynoNia.Core.Streaming;
 using SynoNia.Core.Talkie;
@@ -65,64 +62,22 @@ public class TalkieTests
         Assert.Equal(expected, TalkieOrigin.MayUseMicrophone(request, page));
 
     [Fact]
-    public async Task Api_gets_a_session_for_the_key_and_throws_the_status_of_a_refusal()
+    public async Task Api_gets_a_session_for_the_key_streams_into_a_voice_room_and_throws_the_status_of_a_refusal()
     {
-        using var site = new FakeSite();
-        var api = new TalkieApi(new HttpClient(), site.Url);
+        await using var site = await SiteStandIn.StartAsync();
+        using var http = new HttpClient();
+        var key = (await new StrmApi(http, site.Urls.Single()).LoginAsync("ann", "pw")).StreamKey;
+        var api = new TalkieApi(http, site.Urls.Single());
 
-        var session = await api.SessionAsync("good-key");
-        Assert.Equal("tok", session.Token);
-        Assert.Equal(new TalkieUser(5, "ana", "Ana"), session.User);
+        var session = await api.SessionAsync(key);
+        Assert.Equal(new TalkieUser(1, "ann", "ann"), session.User);
         Assert.True(session.IsFresh(DateTimeOffset.UtcNow));
-        Assert.Equal("POST /api/talkie/session {\"key\":\"good-key\"}", site.LastRequest);
+        Assert.Equal(IngestProtocol.Whip, (await api.StreamStartAsync(session.Token, 7)).Protocol);
+        await api.StreamStateAsync(session.Token, 7, live: true);
+        Assert.Equal([new LiveChannel("voice-7", "ann", true, false)], await api.LiveAsync(session.Token));
 
         var refused = await Assert.ThrowsAsync<StrmApiException>(() => api.UnreadAsync("stale"));
         Assert.Equal(401, refused.Status);
         Assert.Equal("session expired", refused.Message);
-        Assert.Equal("GET /api/talkie/unread Bearer stale", site.LastRequest);
-    }
-
-    /// <summary>Plays the site on a loopback port: a session for "good-key", a 401 for anything else.</summary>
-    private sealed class FakeSite : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        public string Url { get; }
-        public string LastRequest { get; private set; } = "";
-
-        public FakeSite()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = ServeAsync();
-        }
-
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); } catch { return; }
-                var request = context.Request;
-                var body = await new StreamReader(request.InputStream).ReadToEndAsync();
-                var bearer = request.Headers["Authorization"];
-                LastRequest = $"{request.HttpMethod} {request.Url!.AbsolutePath} " + (bearer ?? body);
-                var ok = body.Contains("\"good-key\"");
-                context.Response.StatusCode = ok ? 200 : 401;
-                var answer = ok
-                    ? $$$"""{"token":"tok","expiresAt":"{{{DateTimeOffset.UtcNow.AddHours(1):O}}}","user":{"id":5,"username":"ana","displayName":"Ana"}}"""
-                    : """{"error":"session expired"}""";
-                var bytes = Encoding.UTF8.GetBytes(answer);
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose() => _listener.Close();
     }
 }
