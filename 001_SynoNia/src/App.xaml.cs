@@ -24,8 +24,8 @@ public partial class App : Application
     /// <summary>Writes the hardware report to DataLayout.SelfTest and exits with its result.</summary>
     public const string SelfTestArg = "--self-test";
 
-    /// <summary>A snapshot is a look around that writes nothing; no switch of this program sets it.</summary>
-    public static bool IsSnapshot { get; }
+    /// <summary>A snapshot is a look around that writes nothing (<see cref="AppServices.IsSnapshot"/>).</summary>
+    public static bool IsSnapshot => AppServices.IsSnapshot;
 
     public static AppServices? Services { get; private set; }
 

@@ -8,7 +8,7 @@ public class GameModeTests
     private const ulong All = 0xFFFF;
 
     /// <summary>Processes kept in memory: their CPUs and Efficiency mode change as asked.</summary>
-    private sealed class FakeTweaks : IProcessTweaks
+    internal sealed class FakeTweaks : IProcessTweaks
     {
         public readonly Dictionary<int, RunningProcess> Procs = new();
         public readonly HashSet<int> Quiet = [];

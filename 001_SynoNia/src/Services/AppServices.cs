@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using SynoNia.Core.Checkup;
 using SynoNia.Core.Games;
 using SynoNia.Core.Games.Scanning;
 using SynoNia.Core.Pinning;
@@ -28,6 +29,9 @@ public sealed class AppServices
 
     public const string LegacyScript = @"D:\PS5\pin-x3d.ps1";
 
+    /// <summary>A snapshot is a look around that writes nothing; no switch of this program sets it.</summary>
+    public static bool IsSnapshot { get; }
+
     private int _gameModeCountdown;
     private System.Threading.Timer? _timer;
     private IReadOnlyList<SteamGame>? _steamGames;
@@ -42,7 +46,7 @@ public sealed class AppServices
     public SettingsStore SettingsStore { get; }
     public AppSettings Settings { get; }
     public FileLogger Log { get; }
-    public Kernel32ProcessControl Proc { get; }
+    public IProcessControl Proc { get; }
     public PinEngine Engine { get; }
     public CpuPlan CpuPlan { get; private set; }
 
@@ -122,7 +126,8 @@ public sealed class AppServices
     /// <summary>Sources that failed, for the window to show the count.</summary>
     public IReadOnlyList<string> LastScanErrors { get; private set; } = Array.Empty<string>();
 
-    private AppServices(string dataDir, IDocs docs, Tp? pretendCpu)
+    private AppServices(string dataDir, IDocs docs, Tp? pretendCpu, IProcessControl? proc,
+        IProcessTweaks? tweaks, Func<HashSet<string>?, SystemFacts>? facts)
     {
         DataDir = dataDir;
         Layout = new DataLayout(dataDir);
@@ -143,11 +148,14 @@ public sealed class AppServices
         SettingsStore = new SettingsStore(docs);
         Settings = SettingsStore.Load();
 
-        Proc = new Kernel32ProcessControl();
+        // A process control, process tweaks or fact source given in place of this machine's is what
+        // a test runs the jobs over; the program gives none.
+        var live = new Kernel32ProcessControl();
+        Proc = proc ?? live;
         // The engine starts paused if the saved settings say so, before the first tick.
         Engine = new PinEngine(Proc, Topology.VCacheMask, Topology.AllCpusMask) { Paused = Settings.Paused };
         RefreshCpuPlan();
-        GameMode = new GameModeEngine(new ProcessTweaks(), Log.Log)
+        GameMode = new GameModeEngine(tweaks ?? new ProcessTweaks(), Log.Log)
         {
             Saved = SaveGameModeChanges,
         };
@@ -155,13 +163,13 @@ public sealed class AppServices
         Gpu = new NvmlGpuSource();
         Sampler = new TelemetrySampler(
             new PdhCounterSource(), new ForegroundWindow(), Proc,
-            Proc, Topology, Gpu, new SensorsFileSource(Layout.Sensors));
+            live, Topology, Gpu, new SensorsFileSource(Layout.Sensors));
 
         SteamRoot = SteamLocator.FindSteamRoot();
         Art = new SteamArt(Layout.Art, null);
         Stream = new StreamService(this);
         Studio = new StudioHost(this);
-        Checkup = new CheckupService(this);
+        Checkup = new CheckupService(this, facts);
         Talkie = new TalkieService(this);
         Discord = new DiscordService(this);
         DiscordServers = new DiscordServersService(this);
@@ -195,8 +203,9 @@ public sealed class AppServices
         if (changed) Store.Save(Doc);
     }
 
-    public static AppServices Create(string dataDir, IDocs docs, Tp? pretendCpu = null) =>
-        new AppServices(dataDir, docs, pretendCpu);
+    public static AppServices Create(string dataDir, IDocs docs, Tp? pretendCpu = null, IProcessControl? proc = null,
+        IProcessTweaks? tweaks = null, Func<HashSet<string>?, SystemFacts>? facts = null) =>
+        new AppServices(dataDir, docs, pretendCpu, proc, tweaks, facts);
 
     /// <summary>Seeds the list, looks for pictures, puts back what game mode left
     /// changed and starts the one-second tick and the background work.</summary>
@@ -813,7 +822,7 @@ public sealed class AppServices
     private void SaveGames()
     {
         // In a snapshot the list is changed in memory only.
-        if (!App.IsSnapshot) Store.Save(Doc);
+        if (!IsSnapshot) Store.Save(Doc);
     }
 
     public void Save()

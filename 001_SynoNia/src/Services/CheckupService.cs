@@ -24,6 +24,9 @@ public sealed class CheckupService
     private HashSet<string>? _bootTweaks;
     private SystemFacts? _facts;
     private readonly DriverFeedClient _feedClient;
+    /// <summary>Gathers the facts, given the boot tweaks known so far: this machine's, unless a
+    /// source was given in their place.</summary>
+    private readonly Func<HashSet<string>?, SystemFacts> _readFacts;
     public CheckupJournal Journal { get; }
 
     /// <summary>The answer the screen last showed, empty before any.</summary>
@@ -47,9 +50,14 @@ public sealed class CheckupService
     /// <summary>The facts the last check gathered, or null before any.</summary>
     public SystemFacts? Facts => _facts;
 
-    public CheckupService(AppServices s)
+    public CheckupService(AppServices s, Func<HashSet<string>?, SystemFacts>? readFacts = null)
     {
         _s = s;
+        _readFacts = readFacts ?? (boot => SystemFactsReader.Read(s.Topology, s.Gpu, boot) with
+        {
+            Drivers = ReadDrivers(),
+            AmdCpu = InstalledDriversReader.IsAmdCpu()
+        });
         Journal = CheckupJournal.Load(s.Docs);
         _feedClient = new DriverFeedClient(s.Docs, s.Log.Log);
     }
@@ -73,12 +81,10 @@ public sealed class CheckupService
             }
             // The boot tweaks known so far are passed in; they stay null until the helper has read
             // them.
-            _facts = await Task.Run(() => SystemFactsReader.Read(_s.Topology, _s.Gpu, _bootTweaks) with
+            _facts = await Task.Run(() => _readFacts(_bootTweaks) with
             {
-                Drivers = ReadDrivers(),
                 Feed = feed,
                 DriverNoticesOn = Journal.DriverNotices,
-                AmdCpu = InstalledDriversReader.IsAmdCpu()
             });
             // Runs inside the gate, so Results and _facts change together.
             Judge();
@@ -169,7 +175,7 @@ public sealed class CheckupService
 
     private void Save()
     {
-        if (App.IsSnapshot) return;            // the agent's look must not touch the journal
+        if (AppServices.IsSnapshot) return;    // the agent's look must not touch the journal
         // A failed save is only logged; the change still holds in memory for this run.
         try { Journal.Save(_s.Docs); }
         catch (Exception ex) { _s.Log.Log("checkup: journal not saved: " + ex.Message); }

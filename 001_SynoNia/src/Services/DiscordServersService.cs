@@ -69,7 +69,7 @@ public sealed class DiscordServersService
     {
         // Snapshot runs neither fetch nor save; an expired token also stops here, so the old list
         // stays until the user connects again.
-        if (App.IsSnapshot || !Connected || DateTimeOffset.UtcNow - _refreshed < RefreshEvery)
+        if (AppServices.IsSnapshot || !Connected || DateTimeOffset.UtcNow - _refreshed < RefreshEvery)
         {
             return;
         }
@@ -292,7 +292,7 @@ public sealed class DiscordServersService
     private void Save()
     {
         // A snapshot run never writes, so the file on disk stays as it was.
-        if (App.IsSnapshot)
+        if (AppServices.IsSnapshot)
         {
             return;
         }

@@ -97,7 +97,7 @@ public sealed class SettingsStore
     {
         // A snapshot is a look around, not the agent's day: nothing it could write may touch
         // the real settings.
-        if (App.IsSnapshot) return;
+        if (AppServices.IsSnapshot) return;
         // The whole object is written each time, replacing the stored text rather than merging
         // with it.
         _docs.Write("settings", JsonSerializer.Serialize(s, _json));

@@ -35,7 +35,7 @@ public sealed class StreamService : IDisposable
     public StreamService(AppServices s)
     {
         _s = s;
-        _store = new StreamStore(s.Docs, App.IsSnapshot);
+        _store = new StreamStore(s.Docs, AppServices.IsSnapshot);
         Profile = _store.Load();
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("SynoNia/" + (typeof(StreamService).Assembly.GetName().Version?.ToString(3) ?? "0"));
         Engine.Log += m => _s.Log.Log("stream: " + m);
@@ -338,7 +338,7 @@ public sealed class StreamService : IDisposable
     public void Save()
     {
         // A snapshot app never writes the profile. The store is also built with the snapshot flag.
-        if (App.IsSnapshot) return;
+        if (AppServices.IsSnapshot) return;
         // A failed write is only logged, so an edit stays in memory for this session.
         try { _store.Save(Profile); }
         catch (Exception e) { _s.Log.Log($"stream: profile not saved: {e.Message}"); }
@@ -434,7 +434,7 @@ public sealed class StreamService : IDisposable
             // A snapshot app never downloads and returns whatever was found, even an FFmpeg that
             // cannot stream, or null. The operator precedence reads as (found not null and can
             // stream) or snapshot.
-            if (found is not null && found.CanStream || App.IsSnapshot) return found;
+            if (found is not null && found.CanStream || AppServices.IsSnapshot) return found;
             _s.Log.Log($"stream: no FFmpeg that can stream on this PC{(found is null ? "" : $" ({found.Summary})")}, downloading MELVITRA HQ's own copy");
             // The progress sink is empty because this download runs unasked and nothing shows its
             // progress.

@@ -28,7 +28,8 @@ public sealed class StudioHost : IDisposable
     /// _states and _controls have their own lock so the read thread never waits on _gate for them.
     /// </summary>
     private readonly AppServices _s;
-    private readonly JobObject _job = new();
+    /// <summary>Made when the first engine starts, so building the host asks nothing of Windows.</summary>
+    private JobObject? _job;
     private readonly object _gate = new();
     /// <summary>
     /// Times of automatic restarts in the last minute. Three of them within a minute stop the
@@ -187,7 +188,7 @@ public sealed class StudioHost : IDisposable
 
     private void SaveSoon()
     {
-        if (App.IsSnapshot)
+        if (AppServices.IsSnapshot)
         {
             return;
         }
@@ -199,7 +200,7 @@ public sealed class StudioHost : IDisposable
 
     private void SaveNow()
     {
-        if (App.IsSnapshot)
+        if (AppServices.IsSnapshot)
         {
             return;
         }
@@ -276,7 +277,7 @@ public sealed class StudioHost : IDisposable
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, ownerPipe);
 
         var engine = new ProcessStartInfo(EnginePath,
-            "--studio --pipe " + pipeName + (App.IsSnapshot ? " --no-camera --test-run" : ""))
+            "--studio --pipe " + pipeName + (AppServices.IsSnapshot ? " --no-camera --test-run" : ""))
         {
             UseShellExecute = false,
             CreateNoWindow = true,
@@ -286,7 +287,7 @@ public sealed class StudioHost : IDisposable
         var p = Process.Start(engine) ?? throw new InvalidOperationException("no process");
         // Put into the job right away, so the engine is ended along with this app even if the app
         // dies before it can kill it.
-        _job.Add(p);
+        (_job ??= new JobObject()).Add(p);
         // Priority: the engine is the real-time thing for the streamer. Above
         // normal, not high. On its own cores from the CPU plan.
         try
@@ -735,6 +736,6 @@ public sealed class StudioHost : IDisposable
         catch
         {
         }
-        _job.Dispose();
+        _job?.Dispose();
     }
 }
