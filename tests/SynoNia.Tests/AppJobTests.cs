@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using SynoNia.Core.Checkup;
 using SynoNia.Core.Games;
 using SynoNia.Core.Pinning;
@@ -137,14 +135,11 @@ public class AppJobTests
     {
         using var dir = new TempDir();
         const string setup = "the new setup";
-        var sha = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(setup)));
-        var address = "";
-        using var server = new LocalServer((path, _) => path.StartsWith("/latest.yml")
-            ? (200, $"version: 99.0.0\nurl: {address}/setup.exe\nsha256: {sha}\nsize: {setup.Length}")
-            : (200, setup));
-        address = server.Address;
+        dir.File("dl/latest.yml", "version: 99.0.0\nfile: setup.exe");
+        dir.File("dl/setup.exe", setup);
+        await using var site = await SiteStandIn.StartAsync(Path.Combine(dir.Path, "dl"));
         var s = Build(dir);
-        s.Settings.UpdateUrl = address + "/latest.yml";
+        s.Settings.UpdateUrl = site.Urls.Single() + "/x3d/dl/latest.yml";
         // A voice call holds the install back; installing would end the app.
         s.Talkie.SetVoice(new TalkiePageMessage { Type = "voice", Connected = true, Room = "Lobby", ChannelId = 7 });
         using var updates = new UpdateService(s);
@@ -155,6 +150,22 @@ public class AppJobTests
         Assert.Equal("99.0", updates.StagedVersion);
         Assert.Equal(setup, File.ReadAllText(Path.Combine(dir.Path, "updates", "setup.exe")));
         Assert.Contains("voice call", updates.Status);
+    }
+
+    [Fact]
+    public async Task FfmpegInstall_UnpacksTheArchiveTheManifestNames()
+    {
+        using var dir = new TempDir();
+        dir.File("pack/bin/ffmpeg.exe", "ffmpeg");
+        Directory.CreateDirectory(Path.Combine(dir.Path, "dl"));
+        System.IO.Compression.ZipFile.CreateFromDirectory(Path.Combine(dir.Path, "pack"), Path.Combine(dir.Path, "dl", "ffmpeg.zip"));
+        dir.File("dl/ffmpeg.yml", "version: 7.1.0\nfile: ffmpeg.zip");
+        await using var site = await SiteStandIn.StartAsync(Path.Combine(dir.Path, "dl"));
+        using var http = new HttpClient();
+
+        await Streaming.FfmpegLocator.InstallAsync(http, site.Urls.Single() + "/x3d/dl/ffmpeg.yml", dir.Path, new Progress<double>());
+
+        Assert.Equal("ffmpeg", File.ReadAllText(Path.Combine(new DataLayout(dir.Path).Ffmpeg, "bin", "ffmpeg.exe")));
     }
 
     [Fact]
