@@ -93,6 +93,9 @@ public partial class App : Application
         Hotkeys = new HotkeyService(s);
         ShortcutRepair.RunInBackground(s);
         KeepStartWithWindows(s);
+        // DISCORD, once opened, runs in the background from the start while Settings keeps it so.
+        if (s.Settings.DiscordInBackground && s.Settings.DiscordOpenedBefore && !s.Settings.HideDiscord && !IsSnapshot)
+            _ = s.DiscordView.StartAsync();
         if (show) main.Show();
         if (link is not null) FollowFromPage(link);
         splash?.CloseWhen(() => main.IsLoaded, TimeSpan.FromSeconds(8), () => main.Activate());

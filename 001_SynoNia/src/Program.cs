@@ -22,7 +22,7 @@ public static class Program
             // console is attached.
             var rest = args[1..];
             // Attach before dispatch so the operator sees help and progress.
-            // The pipe worker stays headless, its stdout is the protocol.
+            // The pipe worker stays headless: its protocol runs over the pipe it is given.
             if (rest.FirstOrDefault() != "--pipe") AttachConsole(-1);
             var code = 0;
             // The studio runs on its own MTA thread because Main is STA. The exit code is set

@@ -294,9 +294,11 @@ public sealed class AppServices
         IReadOnlyList<PinAction> actions;
         lock (_gate)
         {
+            // A beta leaves the pinning to the normal app while that one runs.
+            PinningLeftToNormalApp = Core.Edition.BetaNumber > 0 && NormalAppRuns();
             // The list is copied under the lock, so the engine walks a fixed set while the window
             // adds or removes games.
-            try { actions = Engine.Tick(Doc.Games.ToArray()); }
+            try { actions = PinningLeftToNormalApp ? Array.Empty<PinAction>() : Engine.Tick(Doc.Games.ToArray()); }
             catch (Exception ex)
             {
                 Log.Log("tick error: " + ex.Message);

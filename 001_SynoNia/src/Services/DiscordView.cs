@@ -42,7 +42,12 @@ public sealed class DiscordView
         _hide = LoadHideList();
         s.Discord.OpenRequested += url => Application.Current?.Dispatcher.BeginInvoke(() =>
         {
-            if (_ctl?.CoreWebView2 is { } core && DiscordLinks.StaysInside(url)) core.Navigate(url);
+            if (_ctl?.CoreWebView2 is { } core && DiscordLinks.StaysInside(url))
+            {
+                core.Navigate(url);
+                // Shown now: the next start opens Discord's app page, not this link again.
+                _s.Discord.TakePendingUrl();
+            }
         });
     }
 

@@ -858,7 +858,8 @@ public sealed class StreamService : IDisposable
     {
         // A stream still running here, because the app is closing with it live: retract it on the
         // stream server before the engine is torn down, so its page does not go on showing a signal that is gone.
-        try { if (_liveKey.Length > 0) TellServerStoppedAsync().Wait(TimeSpan.FromSeconds(3)); }
+        // Run on the pool: Dispose is called on the UI thread, which the awaits inside must not need.
+        try { if (_liveKey.Length > 0) Task.Run(TellServerStoppedAsync).Wait(TimeSpan.FromSeconds(3)); }
         catch { }
         Engine.Dispose();
         _http.Dispose();

@@ -793,7 +793,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
                 StudioCanvas c = _s.Studio.Collection.Canvas;
                 // The studio canvas can change the sent frame size. The text shows the adjusted
                 // size only when it differs from the output setting.
-                var (cw, ch) = StreamSizes.Frame(c.Width, c.Height, s.Width, s.Height, codec == StreamCodec.H264);
+                var (cw, ch) = StreamSizes.Frame(c.Width, c.Height, s.Width, s.Height, codec == StreamCodec.H264 || enc == StreamEncoder.Amf);
                 if (cw != s.Width || ch != s.Height) res = $"{cw}×{ch}";
             }
             return $"{Name(GoLiveTo)} · {res} · {s.Fps} fps · {s.VideoKbps} kb/s "
@@ -1534,7 +1534,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         var c = _s.Studio.Collection.Canvas;
         var (w, h) = SynoNia.Core.Streaming.StreamSizes.Frame(
             c.Width, c.Height, s.Width, s.Height,
-            s.Codec == StreamCodec.H264 || s.Encoder == StreamEncoder.X264Cpu);
+            s.Codec == StreamCodec.H264 || s.Encoder == StreamEncoder.Amf);
         return $"{w}×{h}";
     }
 

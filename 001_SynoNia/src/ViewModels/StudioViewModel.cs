@@ -262,12 +262,12 @@ public partial class StudioViewModel : ObservableObject, IDisposable
                 if (!row.IsRenaming) row.Name = src?.Name ?? "?";
                 row.Icon = src?.Kind switch
                 {
-                    SourceKind.Window => "\uE7FC",
+                    SourceKind.Window => "\uE737",
                     SourceKind.Monitor => "\uE7F4",
-                    SourceKind.Picture => "\uE737",
-                    SourceKind.Text => "\uEB9F",
-                    SourceKind.Camera => "\uE8D2",
-                    SourceKind.Capture => "\uE960",
+                    SourceKind.Picture => "\uEB9F",
+                    SourceKind.Text => "\uE8D2",
+                    SourceKind.Camera => "\uE714",
+                    SourceKind.Capture => "\uE7FC",
                     SourceKind.Builtin => src.Get("builtIn", "") switch { "alerts" => "\uEA8F", "chat" => "\uE8BD", _ => "\uE774" },
                     _ => "\uE714",
                 };

@@ -18,11 +18,16 @@ public partial class DiscordHost : UserControl
     public DiscordHost()
     {
         InitializeComponent();
-        // Becoming visible attaches through ShowAsync and Refresh. Hiding detaches at once.
+        // Becoming visible attaches through ShowAsync and Refresh. Hiding detaches at once, and
+        // stops the view unless Settings keeps DISCORD running in the background.
         IsVisibleChanged += async (_, e) =>
         {
             if ((bool)e.NewValue) await ShowAsync();
-            else _view.Detach();
+            else
+            {
+                _view.Detach();
+                if (!App.Services.Settings.DiscordInBackground) _view.Stop();
+            }
         };
         // Refresh touches UI elements, so it runs on this control's dispatcher.
         _view.StateChanged += () => Dispatcher.BeginInvoke(Refresh);
