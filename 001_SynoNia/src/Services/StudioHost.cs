@@ -181,7 +181,7 @@ public sealed class StudioHost : IDisposable
         var o = _s.Stream.Profile.OutputFor(Destination.Twitch).Normalized();
         // Clamped first, then made even. Example: a height of 1081 becomes 1080, and 5000 becomes
         // 2160.
-        int height = Math.Clamp(o.Height, 360, 2160) & ~1;
+        int height = Math.Clamp(o.Height, 720, 2160) & ~1;
         int width = Math.Clamp(o.Width, 640, 5120) & ~1;
         return StudioDefaults.Create(width, height, o.Fps);
     }
