@@ -143,13 +143,15 @@ public class AppJobTests
         // A voice call holds the install back; installing would end the app.
         s.Talkie.SetVoice(new TalkiePageMessage { Type = "voice", Connected = true, Room = "Lobby", ChannelId = 7 });
         using var updates = new UpdateService(s);
+        var installing = false;
+        updates.Notify = (_, _) => installing = true;
 
         await updates.CheckAsync();
 
         Assert.True(updates.HasStaged);
         Assert.Equal("99.0", updates.StagedVersion);
         Assert.Equal(setup, File.ReadAllText(Path.Combine(dir.Path, "updates", "setup.exe")));
-        Assert.Contains("voice call", updates.Status);
+        Assert.False(installing);
     }
 
     [Fact]
