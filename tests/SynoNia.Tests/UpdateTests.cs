@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using SynoNia.Core.Update;
 
@@ -50,8 +48,10 @@ public class UpdateTests
         var body = new byte[50_000];
         Random.Shared.NextBytes(body);
         var sha = Convert.ToHexString(SHA256.HashData(body));
+        File.WriteAllBytes(dir.File("dl/setup.exe"), body);
         var target = Path.Combine(dir.Path, "updates", "setup.exe");
-        using var server = Serve(body, out var url);
+        await using var site = await SiteStandIn.StartAsync(Path.Combine(dir.Path, "dl"));
+        var url = site.Urls.Single() + "/x3d/dl/setup.exe";
         var progress = new List<double>();
 
         var download = new UpdateDownloader(new HttpClient()).DownloadAsync(url, target,
@@ -72,34 +72,6 @@ public class UpdateTests
             Assert.False(File.Exists(target));
         }
         Assert.Equal(kept ? 1 : 0, Directory.GetFiles(Path.GetDirectoryName(target)!).Length);
-    }
-
-    /// <summary>Serves the bytes once per request on a free loopback port.</summary>
-    private static HttpListener Serve(byte[] body, out string url)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        url = $"http://127.0.0.1:{port}/setup.exe";
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                try
-                {
-                    var context = await listener.GetContextAsync();
-                    context.Response.ContentLength64 = body.Length;
-                    await context.Response.OutputStream.WriteAsync(body);
-                    context.Response.Close();
-                }
-                catch (Exception) when (!listener.IsListening) { }
-            }
-        });
-        return listener;
     }
 
     /// <summary>Reports at once, on the caller's thread (Progress&lt;T&gt; posts later).</summary>
