@@ -127,12 +127,15 @@ public partial class App : Application
         if (_tray is not null) _tray.IconSource = TrayImage(dot);
     }
 
-    /// <summary>A desktop popup from the tray icon; a click on it shows the window and runs <paramref name="open"/>.</summary>
+    /// <summary>
+    /// A desktop popup from the tray icon; a click on it shows the window and runs <paramref name="open"/>.
+    /// It makes no sound of its own: a notice's sound is the one the notice settings choose.
+    /// </summary>
     public static void ShowPopup(string title, string body, Action open)
     {
         if (Current is not App { _tray: { } tray } app) return;
         app._popupOpen = open;
-        tray.ShowNotification(title, body);
+        tray.ShowNotification(title, body, sound: false);
     }
 
     /// <summary>
