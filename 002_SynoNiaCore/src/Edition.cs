@@ -21,7 +21,5 @@ public static class Edition
     }
 
     /// <summary>The version as people read it: "2.0", "2.0.1", with " beta N" on a beta.</summary>
-    public static string DisplayVersion(Version version) =>
-        $"{version.Major}.{version.Minor}" + (version.Build > 0 ? $".{version.Build}" : "")
-        + (BetaNumber > 0 ? $" beta {BetaNumber}" : "");
+    public static string DisplayVersion(Version version) => Update.UpdateDecision.Short(version, BetaNumber);
 }
