@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace Wpf.Ui.Appearance;
 
-public enum ApplicationTheme { Unknown, Dark, Light, HighContrast }
+public enum ApplicationTheme { Dark, Light }
 
 public static class ApplicationAccentColorManager
 {
