@@ -37,7 +37,6 @@ sealed class Engine : IDisposable
     readonly object _write = new();
     readonly Timer _tick;
     StudioCollection _collection = new();
-    long _frames;
     Output? _output;
 
     public Engine(Stream pipe)
@@ -92,12 +91,11 @@ sealed class Engine : IDisposable
         }
     }
 
-    /// <summary>Every second: what was drawn, and every channel silent.</summary>
+    /// <summary>Every second: what was drawn in that second, and every channel silent.</summary>
     void Tick()
     {
         var c = _collection;
-        _frames += c.Canvas.Fps;
-        Send(new StatsMessage(c.Canvas.Fps, 0, _frames, 0, 0, 0));
+        Send(new StatsMessage(c.Canvas.Fps, 0, c.Canvas.Fps, 0, 0, 0));
         var peaks = new Dictionary<string, double>();
         foreach (var a in c.Audio)
         {
