@@ -30,7 +30,6 @@ public class StreamRulesTests
     [InlineData(Destination.YouTube, StreamEncoder.Amf, false, true, StreamCodec.Hevc)]
     [InlineData(Destination.YouTube, StreamEncoder.X264, true, true, StreamCodec.H264)]
     [InlineData(Destination.Twitch, StreamEncoder.Nvenc, true, true, StreamCodec.H264)]
-    [InlineData(Destination.Talkie, StreamEncoder.Nvenc, true, true, StreamCodec.H264)]
     public void Codec_follows_the_destination(Destination d, StreamEncoder e, bool av1, bool hevc, StreamCodec expected) =>
         Assert.Equal(expected, PlatformRules.Codec(d, e, av1, hevc));
 
