@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace Vortice.Direct3D9;
 
-public enum DeviceType { Hardware = 1, Reference = 2, Software = 3, NullReference = 4 }
+public enum DeviceType { Hardware = 1 }
 
 [Flags]
 public enum CreateFlags
@@ -14,14 +14,14 @@ public enum CreateFlags
     HardwareVertexProcessing = 0x40,
 }
 
-public enum SwapEffect { Discard = 1, Flip = 2, Copy = 3 }
+public enum SwapEffect { Discard = 1 }
 
 public enum PresentInterval { Default = 0 }
 
 [Flags]
-public enum Usage { None = 0, RenderTarget = 0x1 }
+public enum Usage { RenderTarget = 0x1 }
 
-public enum Format { Unknown = 0, A8R8G8B8 = 21 }
+public enum Format { A8R8G8B8 = 21 }
 
 public enum Pool { Default = 0 }
 

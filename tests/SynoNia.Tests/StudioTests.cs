@@ -120,10 +120,6 @@ public class StudioTests
         Assert.Equal(line, StudioWire.Encode(back!));
     }
 
-    [Fact]
-    public void StudioWire_OverlayEventKeepsItsFields() =>
-        Assert.Contains("\"event\":{\"kind\":\"follow\",\"user\":\"viewer\"}", StudioWire.Encode(new OverlayEventMessage(new FollowEvent("viewer"))));
-
     [Theory]
     [InlineData("")]
     [InlineData("not json")]

@@ -323,8 +323,9 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
         {
             foreach (var row in Layers.Where(r => r.SourceId == m.SourceId)) ShowState(row);
-            var audio = Audio.FirstOrDefault(a => a.Id == m.SourceId);
-            if (audio != null) audio.State = m.State == "failed" ? m.Reason : "";
+            // A source's sound rows (a video's, a camera's mic) are the channels bound to it.
+            foreach (var audio in Audio.Where(a => C.Audio.Any(x => x.Id == a.Id && x.SourceId == m.SourceId)))
+                audio.State = m.State == "failed" ? m.Reason : "";
         }));
     }
 
