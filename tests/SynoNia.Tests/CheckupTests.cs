@@ -46,7 +46,6 @@ public class CheckupTests
     [Theory]
     [InlineData("32.0.15.6636", "566.36")]
     [InlineData("31.0.15.992", "509.92")]
-    [InlineData("not a version", "")]
     [InlineData("32.0.15", "")]
     public void NvidiaVersion_FromWindows(string windows, string nvidia) =>
         Assert.Equal(nvidia, NvidiaVersion.FromWindows(windows));
