@@ -123,6 +123,7 @@ public class AppJobTests
         Assert.Equal(CheckState.Attention, s.Checkup.Results.Single(r => r.Id == "vcachedrivers").State);
         Assert.Equal(CheckState.Tip, s.Checkup.Results.Single(r => r.Id == "gamemode").State);
         Assert.True(s.Checkup.DotIsUrgent);
+        Assert.NotNull(s.Checkup.CheckedAt);
 
         s.Checkup.SetIgnored("vcachedrivers", true);
 

@@ -86,6 +86,7 @@ public sealed class CheckupService
                 Feed = feed,
                 DriverNoticesOn = Journal.DriverNotices,
             });
+            CheckedAt = DateTime.Now;
             // Runs inside the gate, so Results and _facts change together.
             Judge();
         }
