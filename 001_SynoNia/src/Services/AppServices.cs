@@ -81,7 +81,7 @@ public sealed class AppServices
         {
             "all" => MelvitraCores.All,
             "custom" => MelvitraCores.Custom,
-            _ => MelvitraCores.Automatic,
+            _ => MelvitraCores.Auto,
         };
         // A CPU list that cannot be parsed becomes an empty mask of 0.
         ulong cpus = CpuPlan.ParseCpus(Settings.MelvitraCpus, Topology.LogicalCpuCount) ?? 0;
