@@ -26,8 +26,8 @@ public sealed class GameModeEngine(IProcessTweaks tweaks, Action<string> log)
     /// <summary>A game is running and game mode is in force.</summary>
     public bool Active { get; private set; }
 
-    /// <summary>What is changed now.</summary>
-    public IReadOnlyCollection<GameModeChange> Changes => _changes.Values;
+    /// <summary>What is changed now: a copy made at each change, so the window can read it while a tick runs.</summary>
+    public IReadOnlyCollection<GameModeChange> Changes { get; private set; } = Array.Empty<GameModeChange>();
 
     public void Tick(bool playing, CpuPlan plan, IReadOnlySet<string> games, IReadOnlySet<string> leaveAlone,
         bool efficiency, bool oneCcd)
@@ -80,7 +80,7 @@ public sealed class GameModeEngine(IProcessTweaks tweaks, Action<string> log)
             changed = true;
         }
 
-        if (changed) Saved?.Invoke(_changes.Values.ToList());
+        if (changed) Saved?.Invoke(Changes = _changes.Values.ToList());
     }
 
     /// <summary>Puts back everything game mode changed and stops.</summary>
@@ -91,7 +91,7 @@ public sealed class GameModeEngine(IProcessTweaks tweaks, Action<string> log)
         _changes.Clear();
         _refused.Clear();
         Active = false;
-        Saved?.Invoke(Array.Empty<GameModeChange>());
+        Saved?.Invoke(Changes = Array.Empty<GameModeChange>());
     }
 
     /// <summary>Puts back what a run that ended without doing so left changed.</summary>
