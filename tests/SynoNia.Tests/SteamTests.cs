@@ -45,4 +45,18 @@ public class SteamTests
         Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1700000500), cs.LastPlayed);
         Assert.Equal(["45 min", "1 h", "33 h"], new[] { 45, 60, 1999 }.Select(SteamPlaytime.Hours));
     }
+
+    [Fact]
+    public void SteamFiles_AreReadWithTheirEscapeSequences()
+    {
+        using var dir = new TempDir();
+        dir.File("steamapps/libraryfolders.vdf",
+            "\"libraryfolders\" { \"0\" { \"path\" \"" + dir.Path + "\" } \"1\" { \"path\" \"D:\\\\SteamLibrary\" } }");
+        dir.File("userdata/111/config/localconfig.vdf",
+            "\"UserLocalConfigStore\" { \"Software\" { \"Valve\" { \"Steam\" { \"apps\" { "
+            + "\"730\" { \"LaunchOptions\" \"-novid \\\"+exec x\\\"\" \"Playtime\" \"125\" } } } } } }");
+
+        Assert.Equal([dir.Path, @"D:\SteamLibrary"], SteamLibrary.LibraryFolders(dir.Path));
+        Assert.Equal(125, SteamPlaytime.Read(dir.Path)[730].Minutes);
+    }
 }
