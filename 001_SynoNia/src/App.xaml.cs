@@ -40,6 +40,8 @@ public partial class App : Application
     public static bool IsShuttingDown { get; set; }
 
     private TaskbarIcon? _tray;
+    /// <summary>Whether the tray icon shows the unread dot, kept so a theme change redraws it as it was.</summary>
+    private bool _trayDot;
     /// <summary>What a click on the last desktop popup opens.</summary>
     private Action? _popupOpen;
     /// <summary>Held by the release build, so a beta running beside it can see it (AppServices.NormalAppRuns).</summary>
@@ -124,7 +126,11 @@ public partial class App : Application
     /// <summary>The unread dot on the tray icon.</summary>
     public void SetTrayDot(bool dot)
     {
-        if (_tray is not null) _tray.IconSource = TrayImage(dot);
+        _trayDot = dot;
+        if (_tray is null) return;
+        var old = _tray.Icon;
+        _tray.Icon = TrayImage(dot);
+        old?.Dispose();
     }
 
     /// <summary>
@@ -234,7 +240,9 @@ public partial class App : Application
             (MainWindow as Views.MainWindow)?.ViewModel.OpenPopup(new CpuInfoViewModel(Services!), "CPU info")));
         menu.Items.Add(new Separator());
         menu.Items.Add(Entry("Quit", Quit));
-        _tray = new TaskbarIcon { ToolTipText = "MELVITRA HQ", IconSource = TrayImage(false), ContextMenu = menu };
+        _tray = new TaskbarIcon { ToolTipText = "MELVITRA HQ", Icon = TrayImage(false), ContextMenu = menu };
+        // The disc is drawn in the accent colour, so a new theme redraws it.
+        ThemeService.Changed += () => SetTrayDot(_trayDot);
         _tray.TrayLeftMouseDoubleClick += (_, _) => ShowMainWindow();
         _tray.TrayBalloonTipClicked += (_, _) =>
         {
@@ -251,8 +259,12 @@ public partial class App : Application
         return item;
     }
 
-    /// <summary>The tray icon: a plain disc in the accent colour (no art ships), with a red dot while something is unread.</summary>
-    private static ImageSource TrayImage(bool dot)
+    /// <summary>
+    /// The tray icon: a plain disc in the accent colour (no art ships), with a red dot while something is unread.
+    /// H.NotifyIcon turns only a BitmapImage, a BitmapFrame from a URI or its GeneratedIconSource into an icon, so a
+    /// drawn picture goes to its Icon property instead: the drawing's PNG as a one-image icon.
+    /// </summary>
+    private static System.Drawing.Icon TrayImage(bool dot)
     {
         var visual = new DrawingVisual();
         using (var dc = visual.RenderOpen())
@@ -262,7 +274,10 @@ public partial class App : Application
         }
         var bitmap = new RenderTargetBitmap(32, 32, 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(visual);
-        bitmap.Freeze();
-        return bitmap;
+        var png = new PngBitmapEncoder();
+        png.Frames.Add(BitmapFrame.Create(bitmap));
+        using var data = new MemoryStream();
+        png.Save(data);
+        return new System.Drawing.Icon(new MemoryStream(PngToIcoConverter.ConvertPngToIco(data.ToArray())));
     }
 }
