@@ -12,6 +12,7 @@ using SynoNia.Core.Pinning;
 using SynoNia.Core.Storage;
 using SynoNia.Core.Telemetry;
 using SynoNia.Core.Topology;
+using SynoNia.Streaming.Twitch;
 using SynoNia.Win32;
 using S = SynoNia.Core.Pinning.CpuPlanSettings;
 using Tp = SynoNia.Core.Topology.Topology;
@@ -147,6 +148,7 @@ public sealed class AppServices
 
         SettingsStore = new SettingsStore(docs);
         Settings = SettingsStore.Load();
+        if (Settings.TwitchUrl is { Length: > 0 } twitch) TwitchClient.PointAt(twitch);
 
         // A process control, process tweaks or fact source given in place of this machine's is what
         // a test runs the jobs over; the program gives none.

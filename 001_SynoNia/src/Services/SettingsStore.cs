@@ -17,6 +17,8 @@ public sealed class AppSettings
     public bool AmdSdkLicenseAccepted { get; set; }
     public bool AutoUpdate { get; set; } = true;
     public string UpdateUrl { get; set; } = "https://downloads.example/x3d/dl/latest.yml";
+    /// <summary>A server that answers every Twitch call in Twitch's place (stubs/TwitchServer); empty keeps Twitch's own addresses.</summary>
+    public string TwitchUrl { get; set; } = "";
     public bool ScanOnStartup { get; set; } = true;
     public List<string> ScanFolders { get; set; } = new();
     public bool OpenWindowAtStartup { get; set; }

@@ -36,6 +36,18 @@ public sealed class TwitchClient(HttpClient http, string clientId)
     public static string IngestBase { get; set; } = "https://ingest.twitch.tv";
     public static string EventSubUrl { get; set; } = "wss://eventsub.wss.twitch.tv/ws";
 
+    /// <summary>
+    /// Points the four addresses at one server that answers them all, such as the stand-in in
+    /// stubs/TwitchServer: sign-in and the ingest at its root, Helix under /helix, EventSub at /ws.
+    /// </summary>
+    public static void PointAt(string url)
+    {
+        var root = url.TrimEnd('/');
+        IdBase = IngestBase = root;
+        HelixBase = root + "/helix";
+        EventSubUrl = (root.StartsWith("https:", StringComparison.OrdinalIgnoreCase) ? "wss" : "ws") + root[root.IndexOf(':')..] + "/ws";
+    }
+
     /// <summary>What the app asks to do: read the stream key, set the title and category, hear follows, subs, bits and chat.</summary>
     public const string Scopes = "channel:read:stream_key channel:manage:broadcast moderator:read:followers channel:read:subscriptions bits:read user:read:chat";
 
