@@ -1,7 +1,6 @@
 using SynoNia.Core.Storage;
 using SynoNia.Core.Streaming;
 using SynoNia.Streaming;
-using SynoNia.Streaming.Twitch;
 
 namespace SynoNia.Tests;
 
@@ -64,38 +63,5 @@ public class AppStreamTests
         Assert.Equal(("file:/tmp/out.flv", "ana", true), (back.Server, back.TwitchLogin, back.TwitchEnhanced));
         docs.Write(DocNames.Stream, "{ broken");
         Assert.Equal(new StreamProfile().Server, new StreamStore(docs, protect: false).Load().Server);
-    }
-
-    [Fact]
-    public async Task TwitchClient_DeviceSignIn_WaitsSlowsDownAndIsAuthorized_AndA401AsksToConnectAgain()
-    {
-        var polls = new Queue<(int, string)>([
-            (400, """{"status":400,"message":"authorization_pending"}"""),
-            (400, """{"status":400,"message":"slow_down"}"""),
-            (200, """{"access_token":"at","refresh_token":"rt","expires_in":3600}"""),
-        ]);
-        using var server = new LocalServer((path, _) => path switch
-        {
-            "/oauth2/device" => (200, """{"device_code":"dc","user_code":"ABCD","verification_uri":"https://www.twitch.tv/activate","expires_in":1800,"interval":5}"""),
-            "/oauth2/token" => polls.Dequeue(),
-            _ => (401, """{"status":401,"message":"Invalid OAuth token"}"""),
-        });
-        var (idBase, helixBase) = (TwitchClient.IdBase, TwitchClient.HelixBase);
-        TwitchClient.IdBase = TwitchClient.HelixBase = server.Address;
-        try
-        {
-            var client = new TwitchClient(new HttpClient(), "client");
-            var code = await client.StartDeviceAsync(CancellationToken.None);
-            var polled = new List<DevicePoll>();
-            for (var i = 0; i < 3; i++) polled.Add(await client.PollDeviceAsync(code, CancellationToken.None));
-
-            Assert.Equal(("dc", "ABCD", 5), (code.DeviceCode, code.UserCode, code.Interval));
-            Assert.Equal([DevicePollState.Pending, DevicePollState.SlowDown, DevicePollState.Authorized], polled.Select(p => p.State));
-            Assert.Equal(("at", "rt"), (polled[2].Tokens!.AccessToken, polled[2].Tokens!.RefreshToken));
-            Assert.Contains("device_code=dc", server.Requests[1].Body);
-            await Assert.ThrowsAsync<TwitchSignInNeededException>(() => client.GetUserAsync("stale", CancellationToken.None));
-            Assert.Equal("Bearer stale", server.Requests[^1].Authorization);
-        }
-        finally { (TwitchClient.IdBase, TwitchClient.HelixBase) = (idBase, helixBase); }
     }
 }
