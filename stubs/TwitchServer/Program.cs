@@ -42,15 +42,12 @@ public sealed class Twitch
     private const int PollInterval = 1;
     private const int KeepaliveSeconds = 10;
     private const int MaxTracks = 5;
-    /// <summary>The heights of the Enhanced Broadcasting tracks under the one asked for.</summary>
+    /// <summary>The usual heights of Enhanced Broadcasting tracks; those under the size asked for follow it.</summary>
     private static readonly int[] Heights = [1440, 1080, 720, 480, 360];
 
     private sealed record Account(string Id, string Login, string DisplayName, string StreamKey);
 
-    private sealed record Device(string UserCode, DateTimeOffset Until)
-    {
-        public Account? Approved { get; set; }
-    }
+    private sealed record Device(string UserCode, DateTimeOffset Until) { public Account? Approved { get; set; } }
 
     private sealed record Token(Account Who, bool Refresh, DateTimeOffset Until);
 
@@ -217,11 +214,7 @@ public sealed class Twitch
         var stopping = app.Lifetime.ApplicationStopping;
         app.Map("/ws", async (HttpContext c) =>
         {
-            if (!c.WebSockets.IsWebSocketRequest)
-            {
-                c.Response.StatusCode = 400;
-                return;
-            }
+            if (!c.WebSockets.IsWebSocketRequest) { c.Response.StatusCode = 400; return; }
             using var ws = await c.WebSockets.AcceptWebSocketAsync();
             using var ended = CancellationTokenSource.CreateLinkedTokenSource(c.RequestAborted, stopping);
             var (id, queue) = (Guid.NewGuid().ToString(), Channel.CreateUnbounded<string>());
@@ -278,7 +271,7 @@ public sealed class Twitch
             if (tracks.Count == most) break;
             var top = tracks.Count == 0 && hevc;
             var (w, f) = (width * h / height / 2 * 2, h >= 720 ? fps : Math.Min(fps, 30));
-            // Bits per pixel: 0.05 for H.264, HEVC doing as well with 70 % of it.
+            // Bits per pixel: 0.05 for H.264, and 70 % of that for HEVC.
             var kbps = (long)((double)w * h * f * (top ? 0.035 : 0.05) / 1000);
             if (total + kbps > maxKbps) continue;
             total += kbps;
@@ -334,11 +327,7 @@ public sealed class Twitch
     private static string Message(string type, JsonObject payload, Subscription? about = null)
     {
         var meta = new JsonObject { ["message_id"] = Guid.NewGuid().ToString(), ["message_type"] = type, ["message_timestamp"] = Now() };
-        if (about is not null)
-        {
-            meta["subscription_type"] = about.Type;
-            meta["subscription_version"] = about.Version;
-        }
+        if (about is not null) (meta["subscription_type"], meta["subscription_version"]) = (about.Type, about.Version);
         return new JsonObject { ["metadata"] = meta, ["payload"] = payload }.ToJsonString();
     }
 
