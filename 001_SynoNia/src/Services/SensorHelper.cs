@@ -164,9 +164,9 @@ public static class SensorHelper
     {
         try { File.WriteAllText(Path.Combine(dataDir, "sensors.stop"), ""); } catch { /* ignore */ }
         // "&" runs every step even when a task or process is missing; the exit code is the last
-        // Delete's.
+        // Delete's, the current task's, so an old-named task that is long gone does not fail it.
         return RunElevated("cmd.exe",
-            "/c schtasks /End /TN \"MELVITRA HQ Helper\" & schtasks /Delete /TN \"MELVITRA HQ Helper\" /F & schtasks /End /TN \"MELVITRA X3D Sensors\" & schtasks /Delete /TN \"MELVITRA X3D Sensors\" /F");
+            "/c schtasks /End /TN \"MELVITRA X3D Sensors\" & schtasks /Delete /TN \"MELVITRA X3D Sensors\" /F & schtasks /End /TN \"MELVITRA HQ Helper\" & schtasks /Delete /TN \"MELVITRA HQ Helper\" /F");
     }
 
     /// <summary>
