@@ -560,7 +560,15 @@ public sealed class StreamService : IDisposable
             // WHIP is used only when this FFmpeg supports it. Otherwise the RTMP address the
             // answer also carries is used.
             if (target.Protocol == IngestProtocol.Whip && !ff.Whip)
-                target = answer.Rtmp ?? throw new InvalidOperationException("This FFmpeg cannot send WHIP and the site offers no RTMP.");
+            {
+                // Without one there is nothing to send into: retract what was announced, as above.
+                if (answer.Rtmp is null)
+                {
+                    try { await new StrmApi(_http, Profile.Server).StopAsync(key, coStream?.Slug); } catch { }
+                    throw new InvalidOperationException("This FFmpeg cannot send WHIP and the site offers no RTMP.");
+                }
+                target = answer.Rtmp;
+            }
             // Kept so this stream, and nothing else, retracts its address when it stops. The co-stream's own key is
             // never ours to retract: the host announced that address, and taking it down would end their stream.
             _liveKey = key;
