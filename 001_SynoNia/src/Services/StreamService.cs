@@ -521,6 +521,10 @@ public sealed class StreamService : IDisposable
             // For a file: server the rest of the address is used as the output path, with no key
             // and no sign-in. For example, "file:C:\out.flv" gives "C:\out.flv".
             target = new IngestTarget(IngestProtocol.File, Profile.Server[5..], "");
+            // A file has no link, room or privacy: an earlier stream's are cleared.
+            IsPrivateLive = false;
+            CoStreamingWith = null;
+            WatchUrl = null;
         }
         else
         {
