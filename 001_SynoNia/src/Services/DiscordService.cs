@@ -88,6 +88,12 @@ public sealed class DiscordService
         Started = false;
         BrowserPid = 0;
         InCall = false;
+        // A closed view plays nothing: the next start must not find a call in the old audio.
+        lock (_gate)
+        {
+            _playing = false;
+            _soundCall = false;
+        }
         // The timer is disposed so no tick runs against a browser that has closed; a tick already
         // running may still finish.
         _timer?.Dispose();
