@@ -109,10 +109,17 @@ public sealed class TwitchService
         var held = Load();
         if (held is not null)
         {
-            // Both tokens are revoked before local data is cleared; if a revoke throws, nothing
-            // here is cleared and the account stays connected.
-            await _client.RevokeAsync(held.RefreshToken, default);
-            await _client.RevokeAsync(held.AccessToken, default);
+            // Both tokens are revoked before local data is cleared. A revoke that fails, offline or
+            // on a token Twitch refuses, is only logged: the account is forgotten here either way.
+            try
+            {
+                await _client.RevokeAsync(held.RefreshToken, default);
+                await _client.RevokeAsync(held.AccessToken, default);
+            }
+            catch (Exception ex)
+            {
+                _s.Log.Log("twitch: sign-in not cancelled at Twitch: " + ex.Message);
+            }
         }
         P.TwitchEnc = "";
         P.TwitchUserId = "";
