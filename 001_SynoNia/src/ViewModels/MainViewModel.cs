@@ -477,10 +477,11 @@ public partial class MainViewModel : ObservableObject
         if (App.IsSnapshot) { Navigate(page); return; } // shooting flow stays whole-app
         var owner = System.Windows.Application.Current?.MainWindow;
         if (owner == null || !owner.IsLoaded) { Navigate(page); return; }
-        // Reuses the open popup rather than stacking a second window; the page it held is left in
-        // place here, and only the closing handler below disposes a popup's page.
+        // Reuses the open popup rather than stacking a second window; the page it held is disposed
+        // here, and the closing handler below disposes the page it holds last.
         if (_popup is { IsLoaded: true })
         {
+            (_popup.Page as IDisposable)?.Dispose();
             _popup.Page = page;
             _popup.Title = title;
             _popup.Note = note;

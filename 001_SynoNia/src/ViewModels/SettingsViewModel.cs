@@ -14,9 +14,12 @@ using SynoNia.Views;
 
 namespace SynoNia.ViewModels;
 
-public partial class SettingsViewModel : ObservableObject
+public partial class SettingsViewModel : ObservableObject, IDisposable
 {
     private readonly AppServices _s;
+    // The handlers this page puts on the services' events, taken off again in Dispose.
+    private readonly Action<IReadOnlyList<PinAction>> _onTickGameMode, _onTickSensors;
+    private readonly Action _onStream, _onDiscordServers, _onUpdates;
 
     // Settings shows one part at a time, like a page in TALKIE, and remembers it while you work.
     // When TALKIE or DISCORD is turned off and they were the open part, it falls back to MELVITRA HQ.
@@ -380,7 +383,7 @@ public partial class SettingsViewModel : ObservableObject
     public IReadOnlyList<int> BackgroundCoreChoices { get; } = new[] { 1, 2, 3 };
 
     /// <summary>There is a split to configure: more than one die, or real cache/frequency dies.</summary>
-    public bool CanSplitCpu => _s.CpuPlan.CanSplit || (!_s.Topology.CanPin || _s.Topology.Ccds.Count < 2);
+    public bool CanSplitCpu => _s.CpuPlan.CanSplit || (_s.Topology.CanPin && _s.Topology.Ccds.Count >= 2);
     /// <summary>A single die with everything equal: nothing can be offered, and this is said instead of a set of useless radios.</summary>
     public bool IsOneDie => !_s.Topology.CanPin || _s.Topology.Ccds.Count < 2;
 
@@ -601,7 +604,7 @@ public partial class SettingsViewModel : ObservableObject
         gameModeLeaveAlone = string.Join(", ", s.Settings.GameModeLeaveAlone);
         RefreshCpuText();
         // Ticked may be raised off the UI thread, so the status is updated through the dispatcher.
-        s.Ticked += _ => Application.Current?.Dispatcher.BeginInvoke(RefreshGameModeStatus);
+        s.Ticked += _onTickGameMode = _ => Application.Current?.Dispatcher.BeginInvoke(RefreshGameModeStatus);
         noticeSound = NoticeSounds.ById(s.Settings.NoticeSound);
         // Kept within 0 to 100, so a stored 150 shows as 100.
         noticeVolume = Math.Clamp(s.Settings.NoticeVolume, 0, 100);
@@ -619,7 +622,7 @@ public partial class SettingsViewModel : ObservableObject
 
         RefreshAccount();
         // Stream changes are moved onto the UI thread before the account text is refreshed.
-        s.Stream.Changed += () => Application.Current?.Dispatcher.BeginInvoke(RefreshAccount);
+        s.Stream.Changed += _onStream = () => Application.Current?.Dispatcher.BeginInvoke(RefreshAccount);
         // With no assembly version, 0.0.0 is shown.
         VersionText = "MELVITRA HQ " + Core.Edition.DisplayVersion(typeof(SettingsViewModel).Assembly.GetName().Version ?? new Version(0, 0, 0));
 
@@ -630,7 +633,7 @@ public partial class SettingsViewModel : ObservableObject
         // this window.
         if ((section == "talkie" && !useTalkie) || (section == "discord" && !useDiscord)) section = "hq";
         ShowDiscordServersState();
-        s.DiscordServers.Changed += () => Application.Current.Dispatcher.BeginInvoke(ShowDiscordServersState);
+        s.DiscordServers.Changed += _onDiscordServers = () => Application.Current.Dispatcher.BeginInvoke(ShowDiscordServersState);
 
         DiscordShortcutRows = Core.Discord.DiscordActions.All
             .Select(a => new DiscordShortcutRow(a.Id, a.Label,
@@ -640,14 +643,24 @@ public partial class SettingsViewModel : ObservableObject
 
         // Reflect the update status and keep it live
         updateStatus = App.Updates.Status;
-        App.Updates.StatusChanged += () =>
+        App.Updates.StatusChanged += _onUpdates = () =>
             Application.Current.Dispatcher.BeginInvoke(() => UpdateStatus = App.Updates.Status);
 
         RefreshSensorsAsync();
-        s.Ticked += _ => Application.Current.Dispatcher.BeginInvoke(RefreshSensorText);
+        s.Ticked += _onTickSensors = _ => Application.Current.Dispatcher.BeginInvoke(RefreshSensorText);
         RefreshLegacyAsync();
         // Set last, so the change handlers above only act on changes made by the user.
         _ready = true;
+    }
+
+    /// <summary>The panel closed: the services' events no longer reach this page.</summary>
+    public void Dispose()
+    {
+        _s.Ticked -= _onTickGameMode;
+        _s.Ticked -= _onTickSensors;
+        _s.Stream.Changed -= _onStream;
+        _s.DiscordServers.Changed -= _onDiscordServers;
+        App.Updates.StatusChanged -= _onUpdates;
     }
 
     /// <summary>The version in the footer, like "MELVITRA HQ 2.0".</summary>

@@ -159,6 +159,8 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             _bypassStudio = value;
             OnPropertyChanged(nameof(UsesStudio));
             OnPropertyChanged(nameof(ShowGameCaptureNote));
+            OnPropertyChanged(nameof(ShowCanvasCard));
+            OnPropertyChanged(nameof(CanvasChanged));
         }
     }
 
@@ -1182,7 +1184,11 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         }
         // The opened channel may not be in the list shown so far: ask freshly.
         _liveListAt = DateTime.MinValue;
-        await RefreshLiveListAsync();
+        if (!await RefreshLiveListAsync())
+        {
+            ErrorText = "The live channels could not be looked up right now: press the co-stream button on the site again.";
+            return;
+        }
         var match = Destinations.FirstOrDefault(d =>
             d.Channel?.Slug.Equals(slug, StringComparison.OrdinalIgnoreCase) == true);
         if (match is null)
@@ -1196,16 +1202,16 @@ public partial class StreamViewModel : ObservableObject, IDisposable
                    "check the settings below and press Go live.";
     }
 
-    /// Other people's live streams, so joining takes one click.
-    private async Task RefreshLiveListAsync()
+    /// Other people's live streams, so joining takes one click. False when the lookup failed.
+    private async Task<bool> RefreshLiveListAsync()
     {
         // A failed lookup must not empty the list: the site's choice stays on screen.
-        if ((DateTime.UtcNow - _liveListAt).TotalSeconds < 15) return;
+        if ((DateTime.UtcNow - _liveListAt).TotalSeconds < 15) return true;
         // The stamp is set before the lookup, so a failed lookup also waits 15 seconds, and calls
         // that Tick makes without awaiting return early instead of overlapping.
         _liveListAt = DateTime.UtcNow;
         IReadOnlyList<LiveChannel> live;
-        try { live = await _svc.LiveChannelsAsync(); } catch { return; }
+        try { live = await _svc.LiveChannelsAsync(); } catch { return false; }
         var keep = SelectedDestination?.Channel?.Slug;
         // The previous value is restored rather than cleared, so a call made during another load
         // does not end that load early.
@@ -1216,6 +1222,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         SelectedDestination = Destinations.FirstOrDefault(d => d.Channel?.Slug == keep)
                               ?? Destinations[0];
         _loading = was;
+        return true;
     }
 
 

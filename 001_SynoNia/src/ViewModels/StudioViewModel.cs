@@ -148,6 +148,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     private string _editSourceId = "";
     // Webcam dialog
     private List<CameraInfo> _cameras = new();
+    private int _webcamScan;
     public ObservableCollection<EndChoice> EndChoices { get; } = new();
     /// <summary>
     /// VideoEnd starts as "keep", which is the end behaviour a new video dialog offers first.
@@ -671,12 +672,12 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         if (row.IsFolder)
         {
             // A folder moves by dropping it on a neighbour. Going up, that is the row just above
-            // it in Layers. Going down, it is the first non-folder row after it, so the folder's
-            // own member rows are not counted.
+            // it in Layers. Going down, it is the first row after it that is not one of its own
+            // members, so the folder's own member rows are not counted.
             var idx = Layers.IndexOf(row);
             var beside = by > 0
                 ? Layers.ElementAtOrDefault(idx - 1)?.ItemId
-                : Layers.Skip(idx + 1).FirstOrDefault(l => !l.IsFolder)?.ItemId;
+                : Layers.Skip(idx + 1).FirstOrDefault(l => l.FolderId != row.ItemId)?.ItemId;
             if (beside == null)
             {
                 return;
@@ -754,7 +755,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
     { if (ResolveLayer(row) is { } r) EditItem(r.ItemId, (i, c) => Layout.Center(i, c.Canvas.Width, c.Canvas.Height)); }
 
     [RelayCommand]
-    private void ResetCrop(LayerRow? row) => WithSize(row, (i, w, h, _) =>
+    private void ResetCrop(LayerRow? row) => WithSize(ResolveLayer(row), (i, w, h, _) =>
     {
         // sx is the ratio of layer pixels to visible source pixels. Example: a 1920-wide source
         // with 160 cropped on each side shows 1600 pixels. At a layer width of 800, sx is 0.5, X
@@ -1273,9 +1274,13 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         WebcamFps = src.GetInt("fps", 0).ToString(System.Globalization.CultureInfo.InvariantCulture);
         WebcamFormat = src.Get("format", "");
         _filling = false;
-        // The card shows before the scan, which can take up to 8 seconds.
+        // The card shows before the scan, which can take up to 8 seconds. A card opened again
+        // meanwhile has its own scan, so this one's result is dropped.
         IsEditingWebcam = true;
-        _cameras = await Host.ListCamerasAsync(TimeSpan.FromSeconds(8));
+        var scan = ++_webcamScan;
+        var cameras = await Host.ListCamerasAsync(TimeSpan.FromSeconds(8));
+        if (scan != _webcamScan) return;
+        _cameras = cameras;
         foreach (var c in _cameras) WebcamCameras.Add(new PickChoice(c.Id, c.Name));
         // A saved camera that is not connected stays as the first choice, so the saved pick is not
         // lost.

@@ -38,13 +38,19 @@ public partial class DiscordHost : UserControl
         Slot.SlotDestroying += _view.Detach;
         Slot.SlotResized += _view.Fit;
         Slot.SlotFocused += _view.Focus;
-        // the view is told whenever the owning window moves.
+        // the view is told whenever the owning window moves; a load after an unload does not
+        // add the handler twice.
         Loaded += (_, _) =>
         {
             if (Window.GetWindow(this) is { } w)
-                w.LocationChanged += (_, _) => _view.WindowMoved();
+            {
+                w.LocationChanged -= OwnerMoved;
+                w.LocationChanged += OwnerMoved;
+            }
         };
     }
+
+    void OwnerMoved(object? sender, EventArgs e) => _view.WindowMoved();
 
     async System.Threading.Tasks.Task ShowAsync()
     {

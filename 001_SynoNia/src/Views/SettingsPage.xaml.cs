@@ -16,21 +16,27 @@ public partial class SettingsPage : UserControl
     {
         InitializeComponent();
 
-        // A new PropertyChanged handler is added each time a SettingsViewModel becomes the
-        // DataContext.
+        // The PropertyChanged handler moves from the old SettingsViewModel to the new one each
+        // time the DataContext changes.
         DataContextChanged += (_, e) =>
         {
+            if (e.OldValue is SettingsViewModel old)
+            {
+                old.PropertyChanged -= OnSettingsChanged;
+            }
             if (e.NewValue is SettingsViewModel settings)
             {
-                settings.PropertyChanged += (_, p) =>
-                {
-                    if (p.PropertyName == nameof(SettingsViewModel.Section))
-                    {
-                        Pages.ScrollToTop();
-                    }
-                };
+                settings.PropertyChanged += OnSettingsChanged;
             }
         };
+    }
+
+    private void OnSettingsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs p)
+    {
+        if (p.PropertyName == nameof(SettingsViewModel.Section))
+        {
+            Pages.ScrollToTop();
+        }
     }
 
     private void OnHotkeyFocus(object sender, KeyboardFocusChangedEventArgs e)

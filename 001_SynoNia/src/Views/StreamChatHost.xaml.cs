@@ -103,6 +103,7 @@ public partial class StreamChatHost : UserControl
         if (_web is null && !_starting)
         {
             _starting = true;
+            Microsoft.Web.WebView2.Wpf.WebView2? wv = null;
             try
             {
                 var opts = new CoreWebView2EnvironmentOptions
@@ -115,7 +116,7 @@ public partial class StreamChatHost : UserControl
                 Directory.CreateDirectory(dataFolder);
                 var env = await CoreWebView2Environment.CreateAsync(null, dataFolder, opts);
 
-                var wv = new Microsoft.Web.WebView2.Wpf.WebView2
+                wv = new Microsoft.Web.WebView2.Wpf.WebView2
                 {
                     DefaultBackgroundColor = System.Drawing.Color.FromArgb(255, 14, 18, 26),
                 };
@@ -153,7 +154,12 @@ public partial class StreamChatHost : UserControl
             catch (Exception ex)
             {
                 // _web stays null, so the next time the control becomes visible, or Refresh is
-                // clicked, creation is tried again.
+                // clicked, creation is tried again; the failed control leaves the container first.
+                if (wv != null)
+                {
+                    WebContainer.Children.Remove(wv);
+                    try { wv.Dispose(); } catch { /* already gone */ }
+                }
                 PlaceholderText.Text = "Chat browser error: " + ex.Message;
                 return;
             }

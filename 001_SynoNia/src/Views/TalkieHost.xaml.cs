@@ -27,6 +27,9 @@ public partial class TalkieHost : UserControl
 
     private Microsoft.Web.WebView2.Wpf.WebView2? _web;
     private bool _starting;
+    // The current browser's handlers on the Talkie and stream services' events.
+    private Action<string>? _onCommand;
+    private Action? _onSession;
     private MainViewModel? _vm;
     private bool _hooked;
     private string _lastSent = "";
@@ -125,6 +128,7 @@ public partial class TalkieHost : UserControl
             return;
         }
         _starting = true;
+        Microsoft.Web.WebView2.Wpf.WebView2? web = null;
         try
         {
             // Own, fixed data folder in the app's data directory so the embedded browser never interferes
@@ -137,7 +141,7 @@ public partial class TalkieHost : UserControl
                 userDataFolder: new SynoNia.Core.Storage.DataLayout(App.DataDir).TalkieBrowser,
                 options: options);
 
-            var web = new Microsoft.Web.WebView2.Wpf.WebView2
+            web = new Microsoft.Web.WebView2.Wpf.WebView2
             {
                 DefaultBackgroundColor = System.Drawing.Color.FromArgb(0xFF, 0x0F, 0x13, 0x18),
             };
@@ -208,7 +212,10 @@ public partial class TalkieHost : UserControl
                 Dispatcher.BeginInvoke(new Action(() => App.FollowFromPage(uri)));
             };
             core.WebMessageReceived += OnMessage;
-            App.Services.Talkie.CommandRequested += command =>
+            // The service events outlive this browser: an earlier start's handlers are taken off
+            // before this one's go on, and Stop takes them off.
+            App.Services.Talkie.CommandRequested -= _onCommand;
+            App.Services.Talkie.CommandRequested += _onCommand = command =>
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     // Checks that this handler belongs to the current browser: after Stop or a
@@ -225,7 +232,8 @@ public partial class TalkieHost : UserControl
                     try { if (ReferenceEquals(_web, web)) core.Reload(); } catch { /* gone */ }
                 }));
             // The stream engine signs in, out, or restores a session at start-up: tell the page.
-            App.Services.Stream.Changed += () => Dispatcher.BeginInvoke(new Func<Task>(async () =>
+            App.Services.Stream.Changed -= _onSession;
+            App.Services.Stream.Changed += _onSession = () => Dispatcher.BeginInvoke(new Func<Task>(async () =>
             {
                 // Skips a browser that has since been closed; only the live one answers session
                 // changes.
@@ -253,6 +261,12 @@ public partial class TalkieHost : UserControl
             PlaceholderText.Text = "Talkie needs Microsoft's Edge WebView2 runtime, which is part of Windows 11. " +
                                    "It could not be started: " + ex.Message;
             App.Services.Log.Log("talkie: webview failed: " + ex.Message);
+            // A browser that failed half-made leaves the host, so a retry does not add a second one.
+            if (web != null && !ReferenceEquals(_web, web))
+            {
+                Host.Children.Remove(web);
+                try { web.Dispose(); } catch { /* already gone */ }
+            }
         }
         finally
         {
@@ -268,6 +282,8 @@ public partial class TalkieHost : UserControl
         var web = _web;
         if (web is null) return;
         _web = null;
+        App.Services.Talkie.CommandRequested -= _onCommand;
+        App.Services.Stream.Changed -= _onSession;
         _pageReady = false;
         App.Services.Talkie.PageIsLive = false;
         App.Services.Talkie.SetVoice(null);
