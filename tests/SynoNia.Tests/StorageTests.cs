@@ -68,6 +68,24 @@ public class StorageTests
     }
 
     [Fact]
+    public void DataFolderMove_SetsTheHelpersFolderAsideOnALaterTry_WhenTheFirstRenameFails()
+    {
+        using var dir = new TempDir();
+        var oldDir = Path.GetDirectoryName(dir.File("old/settings.json", "old"))!;
+        var newDir = Path.GetDirectoryName(dir.File("new/sensors.json", "fresh"))!;
+        // The aside names of this second and the next are taken, so the first rename fails.
+        var now = DateTime.Now;
+        foreach (var at in new[] { now, now.AddSeconds(1) })
+            dir.File("new.early-" + at.ToString("yyyyMMddHHmmss") + "/x");
+
+        var result = DataFolderMove.Run(oldDir, newDir, _ => 0, (_, _) => { }, TimeSpan.FromSeconds(5), _ => { });
+
+        Assert.Equal(DataFolderMove.Outcome.Moved, result.What);
+        Assert.Equal("old", File.ReadAllText(Path.Combine(newDir, "settings.json")));
+        Assert.Equal("fresh", File.ReadAllText(Path.Combine(newDir, "sensors.json")));
+    }
+
+    [Fact]
     public void DataFolderMove_RefusesWhenBothFoldersHoldData()
     {
         using var dir = new TempDir();

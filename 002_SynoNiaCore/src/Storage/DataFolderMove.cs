@@ -78,13 +78,15 @@ public static class DataFolderMove
             try
             {
                 // The helper's folder is set aside once only; a retry after a failed move must not
-                // rename the holder again.
+                // rename the holder again. The holder counts only once the rename has worked, so a
+                // failed rename is tried again.
                 if (holder == null && Directory.Exists(newDir))
                 {
                     // The local time stamp keeps the aside name apart from the new folder, for
                     // example "D:\\Data.early-20250101120000".
-                    holder = newDir + ".early-" + DateTime.Now.ToString("yyyyMMddHHmmss");
-                    Directory.Move(newDir, holder);
+                    var aside = newDir + ".early-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+                    Directory.Move(newDir, aside);
+                    holder = aside;
                 }
                 Directory.Move(oldDir, newDir);
                 break;
