@@ -3,7 +3,8 @@ using System.IO;
 namespace SynoNia.Core.Storage;
 
 /// <summary>
-/// Moves the data folder as a whole, on disk only.
+/// Moves the data folder as a whole, on disk only; to another drive it is
+/// copied and then deleted.
 ///
 /// A link is left at the old place wherever the caller can make one.
 ///
@@ -70,6 +71,11 @@ public static class DataFolderMove
         if (ended > 0)
             log($"data folder: ended {ended} leftover browser process(es) of the old folder");
 
+        // A rename cannot cross drives (Directory.Move refuses different roots), so there the
+        // folder is copied instead.
+        var sameDrive = string.Equals(Path.GetPathRoot(Path.GetFullPath(oldDir)),
+            Path.GetPathRoot(Path.GetFullPath(newDir)), StringComparison.OrdinalIgnoreCase);
+
         // Both deadlines use UTC, so a clock change during the wait cannot stretch or cut it.
         var giveUp = DateTime.UtcNow + patience;
         var nextEnding = DateTime.UtcNow + TimeSpan.FromSeconds(2);
@@ -88,7 +94,10 @@ public static class DataFolderMove
                     Directory.Move(newDir, aside);
                     holder = aside;
                 }
-                Directory.Move(oldDir, newDir);
+                if (sameDrive)
+                    Directory.Move(oldDir, newDir);
+                else
+                    CopyAcross(oldDir, newDir);
                 break;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -133,5 +142,23 @@ public static class DataFolderMove
         // The log checks the link afresh, because makeLink may have failed without throwing.
         log("data folder: moved " + oldDir + " -> " + newDir + (DataFolders.IsLink(oldDir) ? " (a link stays at the old place)" : ""));
         return new Result(Outcome.Moved, newDir);
+    }
+
+    /// <summary>
+    /// Moves the folder to another drive: it is copied beside the new place, renamed into it
+    /// whole, and only then deleted at the old place. A copy that failed part way (a file still
+    /// held) is thrown away by the next try.
+    /// </summary>
+    private static void CopyAcross(string oldDir, string newDir)
+    {
+        var part = newDir + ".part";
+        if (Directory.Exists(part)) Directory.Delete(part, recursive: true);
+        Directory.CreateDirectory(part);
+        foreach (var dir in Directory.EnumerateDirectories(oldDir, "*", SearchOption.AllDirectories))
+            Directory.CreateDirectory(Path.Combine(part, Path.GetRelativePath(oldDir, dir)));
+        foreach (var file in Directory.EnumerateFiles(oldDir, "*", SearchOption.AllDirectories))
+            File.Copy(file, Path.Combine(part, Path.GetRelativePath(oldDir, file)));
+        Directory.Move(part, newDir);
+        try { Directory.Delete(oldDir, recursive: true); } catch { /* the data is whole at the new place */ }
     }
 }
