@@ -32,6 +32,8 @@ public sealed class DiscordView
     private IReadOnlyList<string> _hide;
     private bool _hideFetched;
     private string? _sheetId;
+    /// <summary>One sheet update at a time, so a second one never makes a second sheet.</summary>
+    private readonly SemaphoreSlim _sheetGate = new(1, 1);
     private DiscordUnreadCounter _unread = new();
     private DateTime _countFrom;
     private DateTime? _lastNotification;
@@ -398,6 +400,8 @@ public sealed class DiscordView
     {
         // The sheet only goes into Discord's own pages.
         if (!DiscordLinks.StaysInside(core.Source)) return;
+        // A later update waits for the one in flight, then finds its sheet id and reuses it.
+        await _sheetGate.WaitAsync();
         try
         {
             // The DOM and CSS domains are enabled only around this work. The finally block turns
@@ -433,6 +437,7 @@ public sealed class DiscordView
         {
             try { await core.CallDevToolsProtocolMethodAsync("CSS.disable", "{}"); } catch { }
             try { await core.CallDevToolsProtocolMethodAsync("DOM.disable", "{}"); } catch { }
+            _sheetGate.Release();
         }
     }
 
