@@ -238,6 +238,9 @@ public sealed class StudioHost : IDisposable
             {
                 _s.Log.Log("studio: the engine could not be started: " + ex.Message);
                 Stopped = "The studio could not start: " + ex.Message;
+                // The pipe of the failed start is closed, so the next start does not leak it.
+                try { _pipe?.Dispose(); } catch { }
+                _pipe = null;
             }
         }
         // Raised outside the lock so handlers can call back into the host without deadlocking.
