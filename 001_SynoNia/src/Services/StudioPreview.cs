@@ -51,56 +51,67 @@ public sealed partial class StudioPreview : IDisposable
         Width = width;
         Height = height;
 
-        // BgraSupport is needed because the local texture is B8G8R8A8, the layout the D3D9 side
-        // opens as A8R8G8B8.
-        D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, null, out ID3D11Device device, out _, out _ctx).CheckError();
-        // OpenSharedResourceByName is only on ID3D11Device1; the interface obtained here keeps its
-        // own reference, so the base device can be released.
-        _device = device.QueryInterface<ID3D11Device1>();
-        device.Dispose();
-
-        // Studio's texture. A keyed mutex is how it is handed over.
-        _shared = _device.OpenSharedResourceByName<ID3D11Texture2D>(name, SharedResourceFlags.Read | SharedResourceFlags.Write);
-        _mutex = _shared.QueryInterface<IDXGIKeyedMutex>();
-
-        // One of our own, to copy from GPU to GPU with.
-        _local = _device.CreateTexture2D(new Texture2DDescription
+        try
         {
-            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
-            Format = Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0), Usage = ResourceUsage.Default,
-            BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget, MiscFlags = ResourceOptionFlags.Shared,
-        });
-        // An event query, signalled once the GPU has run everything queued before it; TryUpdate
-        // waits on it after each copy.
-        _done = _device.CreateQuery(new(QueryType.Event));
+            // BgraSupport is needed because the local texture is B8G8R8A8, the layout the D3D9 side
+            // opens as A8R8G8B8.
+            D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, null, out ID3D11Device device, out _, out _ctx).CheckError();
+            // OpenSharedResourceByName is only on ID3D11Device1; the interface obtained here keeps its
+            // own reference, so the base device can be released.
+            _device = device.QueryInterface<ID3D11Device1>();
+            device.Dispose();
 
-        // ...shared onward, to D3D9.
-        using var res = _local.QueryInterface<IDXGIResource>();
-        // The D3D9 texture below opens this same memory, so width, height and pixel layout must
-        // agree on both sides.
-        var shared = res.SharedHandle;
+            // Studio's texture. A keyed mutex is how it is handed over.
+            _shared = _device.OpenSharedResourceByName<ID3D11Texture2D>(name, SharedResourceFlags.Read | SharedResourceFlags.Write);
+            _mutex = _shared.QueryInterface<IDXGIKeyedMutex>();
 
-        _d3d9 = D3D9.Direct3DCreate9Ex();
-        // A D3D9 device needs a window even if it never presents, so the desktop window stands in.
-        var present = new PresentParameters
+            // One of our own, to copy from GPU to GPU with.
+            _local = _device.CreateTexture2D(new Texture2DDescription
+            {
+                Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
+                Format = Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0), Usage = ResourceUsage.Default,
+                BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget, MiscFlags = ResourceOptionFlags.Shared,
+            });
+            // An event query, signalled once the GPU has run everything queued before it; TryUpdate
+            // waits on it after each copy.
+            _done = _device.CreateQuery(new(QueryType.Event));
+
+            // ...shared onward, to D3D9.
+            using var res = _local.QueryInterface<IDXGIResource>();
+            // The D3D9 texture below opens this same memory, so width, height and pixel layout must
+            // agree on both sides.
+            var shared = res.SharedHandle;
+
+            _d3d9 = D3D9.Direct3DCreate9Ex();
+            // A D3D9 device needs a window even if it never presents, so the desktop window stands in.
+            var present = new PresentParameters
+            {
+                Windowed = true, SwapEffect = SwapEffect.Discard, DeviceWindowHandle = GetDesktopWindow(),
+                PresentationInterval = PresentInterval.Default,
+            };
+            // The D3D9Ex is never asked to draw - only to hold this surface for the WPF D3DImage.
+            _device9 = _d3d9.CreateDeviceEx(0, DeviceType.Hardware, IntPtr.Zero, CreateFlags.FpuPreserve | CreateFlags.Multithreaded | CreateFlags.HardwareVertexProcessing, present);
+
+            // Passing a non-zero handle by ref opens the existing D3D11 texture instead of allocating
+            // a new one.
+            _texture9 = _device9.CreateTexture((uint)width, (uint)height, 1, Usage9.RenderTarget, Format9.A8R8G8B8, Pool.Default, ref shared);
+            _surface9 = _texture9.GetSurfaceLevel(0);
+
+            // The counter lives in the first 8 bytes of a mapping named after the texture plus
+            // "-frame".
+            _frameFile = MemoryMappedFile.OpenExisting(name + "-frame");
+            _frameView = _frameFile.CreateViewAccessor(0, 8, MemoryMappedFileAccess.Read);
+
+            Attach();
+        }
+        catch
         {
-            Windowed = true, SwapEffect = SwapEffect.Discard, DeviceWindowHandle = GetDesktopWindow(),
-            PresentationInterval = PresentInterval.Default,
-        };
-        // The D3D9Ex is never asked to draw - only to hold this surface for the WPF D3DImage.
-        _device9 = _d3d9.CreateDeviceEx(0, DeviceType.Hardware, IntPtr.Zero, CreateFlags.FpuPreserve | CreateFlags.Multithreaded | CreateFlags.HardwareVertexProcessing, present);
-
-        // Passing a non-zero handle by ref opens the existing D3D11 texture instead of allocating
-        // a new one.
-        _texture9 = _device9.CreateTexture((uint)width, (uint)height, 1, Usage9.RenderTarget, Format9.A8R8G8B8, Pool.Default, ref shared);
-        _surface9 = _texture9.GetSurfaceLevel(0);
-
-        // The counter lives in the first 8 bytes of a mapping named after the texture plus
-        // "-frame".
-        _frameFile = MemoryMappedFile.OpenExisting(name + "-frame");
-        _frameView = _frameFile.CreateViewAccessor(0, 8, MemoryMappedFileAccess.Read);
-
-        Attach();
+            // A step that fails, such as Studio not having shared its texture or frame mapping yet,
+            // leaves nothing made so far behind.
+            _frameView?.Dispose(); _frameFile?.Dispose(); _surface9?.Dispose(); _texture9?.Dispose(); _device9?.Dispose(); _d3d9?.Dispose();
+            _done?.Dispose(); _local?.Dispose(); _mutex?.Dispose(); _shared?.Dispose(); _ctx?.Dispose(); _device?.Dispose();
+            throw;
+        }
 
         void OnAvailable(object _, DependencyPropertyChangedEventArgs e)
         {
