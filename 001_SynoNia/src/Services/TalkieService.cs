@@ -173,6 +173,7 @@ public sealed class TalkieService : IDisposable
     public void Dispose()
     {
         _poll?.Dispose(); _poll = null;
+        _http.Dispose();
     }
 
     public bool SignedIn => s.Stream.Profile.SignedIn;
