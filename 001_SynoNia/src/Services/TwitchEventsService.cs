@@ -113,6 +113,7 @@ public sealed class TwitchEventsService : IDisposable
 
     public void Dispose()
     {
+        _twitch.Changed -= Check;
         _timer.Dispose();
         lock (_gate)
         {
