@@ -600,9 +600,9 @@ public sealed class AppServices
                 if (!existing.SteamAppId.HasValue) existing.SteamAppId = g.SteamAppId;
                 // Who runs it, where it launches from and what kind of thing it is are
                 // all discovered, and a list made before any of them existed has none.
-                if (!string.IsNullOrEmpty(g.Launcher)) existing.Launcher = g.Launcher;
-                if (!string.IsNullOrEmpty(g.EpicAppName)) existing.EpicAppName = g.EpicAppName;
-                if (!string.IsNullOrEmpty(g.Category)) existing.Category = g.Category;
+                if (string.IsNullOrEmpty(existing.Launcher)) existing.Launcher = g.Launcher;
+                if (string.IsNullOrEmpty(existing.EpicAppName)) existing.EpicAppName = g.EpicAppName;
+                if (string.IsNullOrEmpty(existing.Category)) existing.Category = g.Category;
                 // A name is only replaced when there is none, or when it is just the process name.
                 if (existing.Name.Length == 0 || existing.Name.Equals(existing.ProcessName, StringComparison.OrdinalIgnoreCase))
                     if (g.Name.Length > 0) existing.Name = g.Name;
