@@ -923,13 +923,17 @@ public sealed class AppServices
             {
                 // Only results with a process and a non-empty name can name an existing game.
                 if (found.ProcessName == null || found.Name.Length == 0) continue;
-                var g = Doc.Games.FirstOrDefault(x =>
-                    x.ProcessName.Equals(found.ProcessName, StringComparison.OrdinalIgnoreCase));
-                // Only games with an empty name are named. A name already given is never
-                // overwritten.
-                if (g == null || g.Name.Length != 0) continue;
-                g.Name = found.Name;
-                Save();
+                // Looked up and named under the lock, as the window and the tick change the list.
+                lock (_gate)
+                {
+                    var g = Doc.Games.FirstOrDefault(x =>
+                        x.ProcessName.Equals(found.ProcessName, StringComparison.OrdinalIgnoreCase));
+                    // Only games with an empty name are named. A name already given is never
+                    // overwritten.
+                    if (g == null || g.Name.Length != 0) continue;
+                    g.Name = found.Name;
+                    Save();
+                }
                 Log.Log($"scan: named {found.ProcessName} '{found.Name}'");
             }
 
