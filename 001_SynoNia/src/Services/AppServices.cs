@@ -37,6 +37,8 @@ public sealed class AppServices
     private System.Threading.Timer? _timer;
     private IReadOnlyList<SteamGame>? _steamGames;
     private bool _somethingRanLastTick;
+    /// <summary>Set by Stop under the lock, so a tick still running then starts no game mode.</summary>
+    private bool _stopped;
 
     public string DataDir { get; }
     public DataLayout Layout { get; }
@@ -265,10 +267,10 @@ public sealed class AppServices
         _timer?.Dispose();
         _timer = null;
 
-        // Game mode is ended under the same lock as the tick, after the timer is gone, so no tick
-        // can start it again in between.
+        // Game mode is ended under the same lock as the tick, and the stop is marked there, so a
+        // tick still running from the timer or AddGame cannot start it again afterwards.
         lock (_gate)
-        { try { if (GameMode.Active) GameMode.End(); } catch { } }
+        { _stopped = true; try { if (GameMode.Active) GameMode.End(); } catch { } }
         try { Gpu.Dispose(); } catch { }
         Log.Log("stopped");
     }
@@ -346,6 +348,7 @@ public sealed class AppServices
 
         lock (_gate)
         {
+            if (_stopped) return;
             try
             {
                 // The games whose pinning is on are what counts as a game.
