@@ -252,7 +252,8 @@ public static class TwitchEnhancedClient
     public static int BandwidthTest(int seconds, string report, string? localFile, Action<string> say)
     {
         var lines = new List<string>();
-        void Say(string s) { lines.Add(s); say(s); }
+        // FFmpeg's stderr lines arrive on another thread, so the list is added to under its lock.
+        void Say(string s) { lock (lines) lines.Add(s); say(s); }
         try
         {
             using var store = new FolderDocs(DataFolders.Resolve(), readOnly: true);
