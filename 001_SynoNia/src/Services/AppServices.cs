@@ -37,6 +37,8 @@ public sealed class AppServices
     private System.Threading.Timer? _timer;
     private IReadOnlyList<SteamGame>? _steamGames;
     private bool _somethingRanLastTick;
+    /// <summary>Set by Stop under the lock, so a tick still running then starts no game mode.</summary>
+    private bool _stopped;
 
     public string DataDir { get; }
     public DataLayout Layout { get; }
@@ -265,10 +267,10 @@ public sealed class AppServices
         _timer?.Dispose();
         _timer = null;
 
-        // Game mode is ended under the same lock as the tick, after the timer is gone, so no tick
-        // can start it again in between.
+        // Game mode is ended under the same lock as the tick, and the stop is marked there, so a
+        // tick still running from the timer or AddGame cannot start it again afterwards.
         lock (_gate)
-        { try { if (GameMode.Active) GameMode.End(); } catch { } }
+        { _stopped = true; try { if (GameMode.Active) GameMode.End(); } catch { } }
         try { Gpu.Dispose(); } catch { }
         Log.Log("stopped");
     }
@@ -346,6 +348,7 @@ public sealed class AppServices
 
         lock (_gate)
         {
+            if (_stopped) return;
             try
             {
                 // The games whose pinning is on are what counts as a game.
@@ -600,9 +603,9 @@ public sealed class AppServices
                 if (!existing.SteamAppId.HasValue) existing.SteamAppId = g.SteamAppId;
                 // Who runs it, where it launches from and what kind of thing it is are
                 // all discovered, and a list made before any of them existed has none.
-                if (!string.IsNullOrEmpty(g.Launcher)) existing.Launcher = g.Launcher;
-                if (!string.IsNullOrEmpty(g.EpicAppName)) existing.EpicAppName = g.EpicAppName;
-                if (!string.IsNullOrEmpty(g.Category)) existing.Category = g.Category;
+                if (string.IsNullOrEmpty(existing.Launcher)) existing.Launcher = g.Launcher;
+                if (string.IsNullOrEmpty(existing.EpicAppName)) existing.EpicAppName = g.EpicAppName;
+                if (string.IsNullOrEmpty(existing.Category)) existing.Category = g.Category;
                 // A name is only replaced when there is none, or when it is just the process name.
                 if (existing.Name.Length == 0 || existing.Name.Equals(existing.ProcessName, StringComparison.OrdinalIgnoreCase))
                     if (g.Name.Length > 0) existing.Name = g.Name;
@@ -923,13 +926,17 @@ public sealed class AppServices
             {
                 // Only results with a process and a non-empty name can name an existing game.
                 if (found.ProcessName == null || found.Name.Length == 0) continue;
-                var g = Doc.Games.FirstOrDefault(x =>
-                    x.ProcessName.Equals(found.ProcessName, StringComparison.OrdinalIgnoreCase));
-                // Only games with an empty name are named. A name already given is never
-                // overwritten.
-                if (g == null || g.Name.Length != 0) continue;
-                g.Name = found.Name;
-                Save();
+                // Looked up and named under the lock, as the window and the tick change the list.
+                lock (_gate)
+                {
+                    var g = Doc.Games.FirstOrDefault(x =>
+                        x.ProcessName.Equals(found.ProcessName, StringComparison.OrdinalIgnoreCase));
+                    // Only games with an empty name are named. A name already given is never
+                    // overwritten.
+                    if (g == null || g.Name.Length != 0) continue;
+                    g.Name = found.Name;
+                    Save();
+                }
                 Log.Log($"scan: named {found.ProcessName} '{found.Name}'");
             }
 
