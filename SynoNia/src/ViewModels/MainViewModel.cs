@@ -368,7 +368,7 @@ public partial class MainViewModel : ObservableObject
 
     private string _pageBehind = "";
 
-    // the bottom bar mirrors a background stream and the sensors strip (issue 74)
+    // the bottom bar mirrors a background stream and the sensors strip
     [ObservableProperty] private string streamPill = "";
     [ObservableProperty] private bool isStreaming;
     [ObservableProperty] private bool checkupDot;
@@ -492,7 +492,7 @@ public partial class MainViewModel : ObservableObject
         _popup = w;
         w.Closed += (_, _) =>
         {
-            // one owner: never dispose the page a newer popup was handed (issue 95)
+            // one owner: never dispose the page a newer popup was handed
             (w.Page as IDisposable)?.Dispose();
             // A newer popup may already have taken the field; clearing it here would orphan that
             // one.
@@ -506,7 +506,7 @@ public partial class MainViewModel : ObservableObject
 
     [RelayCommand] public void ShowSettings() => OpenPanel(new SettingsViewModel(_s), "settings");
 
-    /// The studio page IS the Stream page (issue 45) when the studio folder is set;
+    /// The studio page IS the Stream page when the studio folder is set;
     /// otherwise the older split shows.
     [RelayCommand]
     public void ShowStream()
@@ -555,7 +555,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// A dock column was switched on or off: free the toolbar buttons that depend
-    /// on it and, when the visible page was one of them, move on (issue 66)
+    /// on it and, when the visible page was one of them, move on
     public void AppsSwitched()
     {
         OnPropertyChanged(nameof(ShowTalkieButton));
@@ -591,7 +591,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// The bar pill's red X (and its context menu): stop the live stream from
-    /// anywhere. Off-UI thread failures go to the log (issue 75).
+    /// anywhere. Off-UI thread failures go to the log.
     public async Task StopStreamAsync()
     {
         try { await _s.Stream.StopAsync(); }
@@ -600,7 +600,7 @@ public partial class MainViewModel : ObservableObject
 
     /// At most one dock panel: opening another replaces it
     public bool HasPanel => OverlayPanel != null;
-    /// Panels that own their whole page show their own close button (issue 27)
+    /// Panels that own their whole page show their own close button
     public bool HasOwnClose => OverlayPanel is AddGameViewModel or ScanViewModel;
 
     // the page behind a panel is recorded once per panel-open, so swapping between
@@ -784,7 +784,7 @@ public partial class MainViewModel : ObservableObject
         OpenPanel(page, "checkup");
     }
 
-    /// The clean-install guide, directly from a checkup hint (issue 54)
+    /// The clean-install guide, directly from a checkup hint
     public void ShowCleanGuide()
     {
         OpenPanel(new CleanGuideViewModel(_s, ShowCheckup), "checkup");
@@ -793,7 +793,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand] async Task StopStream()
     {
         // fire-and-forget command wiring: a throw here reads as "the button did
-        // nothing" with no trace (issue 75)
+        // nothing" with no trace
         try { await _s.Stream.StopAsync(); }
         catch (Exception e) { _s.Log.Log("stopping the stream from the bar failed: " + e.Message); }
         UpdateStatus();
@@ -833,7 +833,7 @@ public partial class MainViewModel : ObservableObject
             ? $"{(int)t.TotalHours}:{t.Minutes:00}:{t.Seconds:00}"
             : $"{t.Minutes}:{t.Seconds:00}";
 
-    /// The bottom bar's sensors: one line, ~every 2 s (issue 74). One sample at a time.
+    /// The bottom bar's sensors: one line, ~every 2 s. One sample at a time.
     async Task RefreshSensorLineAsync()
     {
         // A sample slower than the 2 s interval would otherwise overlap with the next one; the
@@ -932,7 +932,7 @@ public partial class MainViewModel : ObservableObject
             + (_s.Stream.Engine.LiveSince is { } since ? " · " + Elapsed(DateTimeOffset.Now - since) : " · starting…");
 
         // LIVE with its elapsed time, then the voice channel when there is one:
-        // "● LIVE · 0:45" (issue 64)
+        // "● LIVE · 0:45"
         var live = _s.Stream.IsLive
             ? (_s.Stream.Engine.LiveSince is { } s
                 ? "● LIVE" + (_s.Stream.TalkieRoom is { } room ? " in " + room : _s.Stream.IsPrivateLive ? " (private)" : "")
