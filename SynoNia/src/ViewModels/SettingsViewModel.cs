@@ -234,7 +234,7 @@ public partial class SettingsViewModel : ObservableObject, IDisposable
     [ObservableProperty] private bool feedbackBusy;
 
     /// <summary>"61 / 4000": the box stops at the site's limit, so the count shows how much room is left.</summary>
-    public string FeedbackCount => $"{FeedbackMessage.Trim().Length} / {4000}";
+    public string FeedbackCount => $"{FeedbackMessage.Trim().Length} / {Core.Streaming.Feedback.MaxLength}";
 
     [RelayCommand]
     private async Task SendFeedback()
