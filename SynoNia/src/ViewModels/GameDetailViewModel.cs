@@ -116,20 +116,18 @@ public partial class GameDetailViewModel : ObservableObject, IDisposable
 
     private void Apply(Snapshot s)
     {
-        const double gb = 1024.0 * 1024 * 1024;
-
         foreach (var g in Groups) g.Apply(s);
 
         CpuText = SensorText.Cpu(s);
         GpuText = SensorText.Gpu(s.Gpu);
         // Total of 0 means no reading. For example, 8589934592 used of 17179869184 shows "RAM 8.0
         // / 16 GB".
-        RamText = s.RamTotalBytes > 0 ? $"RAM {s.RamUsedBytes / gb:F1} / {s.RamTotalBytes / gb:F0} GB" : "RAM –";
+        RamText = s.RamTotalBytes > 0 ? $"RAM {s.RamUsedBytes / GB:F1} / {s.RamTotalBytes / GB:F0} GB" : "RAM –";
         // Used and total give "used / total". Used alone gives just the used amount. A total
         // without used counts as n/a.
         VramText = s.VramUsedBytes is { } u && s.VramTotalBytes is { } t
-            ? $"VRAM {u / gb:F1} / {t / gb:F0} GB"
-            : s.VramUsedBytes is { } u2 ? $"VRAM {u2 / gb:F1} GB" : "VRAM n/a";
+            ? $"VRAM {u / GB:F1} / {t / GB:F0} GB"
+            : s.VramUsedBytes is { } u2 ? $"VRAM {u2 / GB:F1} GB" : "VRAM n/a";
 
         if (s.Game is null)
         {
