@@ -43,21 +43,21 @@ public static class CheckupRules
     /// <summary>Groups restarts into bursts: a driver recovery and the Kernel-Power 41 beside it are one event.</summary>
     public static IReadOnlyList<DriverCrash> CollapseBursts(IEnumerable<DriverCrash> events, TimeSpan window)
     {
-        // lastKept holds the time of the latest event seen, not of the latest one kept.
+        // lastSeen holds the time of the latest event seen, not of the latest one kept.
         var kept = new List<DriverCrash>();
-        DateTimeOffset? lastKept = null;
+        DateTimeOffset? lastSeen = null;
         // Sorting first makes the input order irrelevant: the gaps are always between neighbours
         // in time. An empty input gives an empty list.
         foreach (var e in events.OrderBy(e => e.When))
         {
-            // lastKept moves forward with every event, kept or not, so each gap is measured from
+            // lastSeen moves forward with every event, kept or not, so each gap is measured from
             // the previous event and not from the first one of the burst. A chain of events that
             // are each close to the one before collapses into a single row, however long the chain
             // runs. With a 2-minute window, events at 0, 1.5, 3 and 4.5 minutes keep only the one
             // at 0. An event at 0 followed by one at 3 minutes keeps both.
-            if (lastKept is null || e.When - lastKept > window)
+            if (lastSeen is null || e.When - lastSeen > window)
                 kept.Add(e);
-            lastKept = e.When;
+            lastSeen = e.When;
         }
         return kept;
     }
