@@ -15,7 +15,7 @@ namespace SynoNia.Win32;
 public static class MachineFacts
 {
     /// <summary>PCI 1414:8c is the Microsoft Basic Render Driver, a software adapter.</summary>
-    private const uint MicrosoftBasicBruh = 0x0000_1414;
+    private const uint MicrosoftVendor = 0x0000_1414;
     /// <summary>
     /// The adapter is skipped only when both vendor and device ids match; other adapters from the
     /// same vendor are kept.
@@ -35,7 +35,7 @@ public static class MachineFacts
                 using (adapter)
                 {
                     var description = adapter.Description1;
-                    if (description.VendorId == MicrosoftBasicBruh && description.DeviceId == BasicRenderDevice)
+                    if (description.VendorId == MicrosoftVendor && description.DeviceId == BasicRenderDevice)
                         continue;   // software render driver, not a card
 
                     string? driver = null;
@@ -88,7 +88,7 @@ public static class MachineFacts
         GlobalMemoryStatusEx(ref memory);
 
         string os = "";
-        string build = "0";
+        string revision = "0";
         // This starts from the runtime's view of the build, which the registry value below
         // replaces when it parses.
         int buildNumber = Environment.OSVersion.Version.Build;
@@ -98,7 +98,7 @@ public static class MachineFacts
             os = key?.GetValue(buildNumber > 19041 ? "DisplayVersion" : "ReleaseId") as string ?? "";
             // UBR is the update revision, kept as a string and left at "0" when absent.
             if (key?.GetValue("UBR") is int ubr)
-                build = ubr.ToString();
+                revision = ubr.ToString();
             if (int.TryParse(key?.GetValue("CurrentBuildNumber") as string, out var b))
                 buildNumber = b;
         }
@@ -114,7 +114,7 @@ public static class MachineFacts
             OsVersion: "10.0",
             WindowsBuild: buildNumber,
             WindowsRelease: os,
-            WindowsRevision: build,
+            WindowsRevision: revision,
             WindowsGameBarEnabled: Dword(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled") is { } gameBar ? gameBar != 0 : null,
             GameDvrEnabled: Dword(Registry.CurrentUser, @"System\GameConfigStore", "GameDVR_Enabled") is { } legacy ? legacy != 0 : null,
             AutoGameModeEnabled: Dword(Registry.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled") is { } auto ? auto != 0 : null,
