@@ -18,7 +18,7 @@ public static class Hags
 
     /// <summary>(scheduling supported, scheduling enabled) — each null when no adapter
     /// answers, so the dashboard can say so rather than guess.</summary>
-    public static (bool? Scheduling, bool? Flips) Read()
+    public static (bool? Scheduling, bool? Enabled) Read()
     {
         var hdr = new EnumAdapters2();
         // The first call passes no buffer and only reads the count. A count of 0 or over 64 is
@@ -31,7 +31,7 @@ public static class Hags
         {
             // The second call fills the buffer sized from the first.
             if (D3DKMTEnumAdapters2(ref hdr) != 0) return (null, null);
-            bool any = false, sched = false, flips = false, found = false;
+            bool supported = false, enabled = false, found = false;
             for (int i = 0; i < (int)hdr.Count; i++)
             {
                 var a = Marshal.PtrToStructure<AdapterInfo>(hdr.Adapters + i * size);
@@ -43,9 +43,9 @@ public static class Hags
                     found = true;
                     int caps = Marshal.ReadInt32(buf);
                     // WDDM 2.7 caps: bit 0 is "scheduling supported", bit 1 "scheduling enabled";
-                    // the second (Flips) counts only when the same adapter also has bit 0 set.
-                    any |= (caps & 1) != 0;
-                    flips |= (caps & 1) != 0 && (caps & 2) != 0;
+                    // the second (Enabled) counts only when the same adapter also has bit 0 set.
+                    supported |= (caps & 1) != 0;
+                    enabled |= (caps & 1) != 0 && (caps & 2) != 0;
                 }
                 // Every enumerated adapter handle is closed, whether its query succeeded or not.
                 var c = new CloseAdapter { Handle = a.Handle };
@@ -53,7 +53,7 @@ public static class Hags
             }
             // Adapters whose query fails are ignored. Only when none answers does the result
             // become (null, null).
-            return found ? (any, flips) : (null, null);
+            return found ? (supported, enabled) : (null, null);
         }
         finally
         {

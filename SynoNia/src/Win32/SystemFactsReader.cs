@@ -27,7 +27,7 @@ public static class SystemFactsReader
     {
         var (plan, planName) = ReadPowerPlan();
         // In the WDDM 2.7 caps Hags reads, bit 0 is "supported" (its Scheduling) and bit 1
-        // "enabled" (its Flips, which also needs bit 0).
+        // "enabled" (its Enabled, which also needs bit 0).
         var (hagsSupported, hagsEnabled) = Safe(Hags.Read, (null, null));
         bool dualCcdX3d = topology.Ccds.Count == 2 && topology.Ccds.Count(c => c.HasVCache) == 1;
         var (vcache, ppm) = dualCcdX3d ? Safe(ReadAmdDrivers, (null, null)) : (null, null);
