@@ -92,8 +92,8 @@ public sealed class NvmlGpuSource : IGpuSource, IDisposable
             // NVML reports milliwatts, so 215000 becomes 215.0 W.
             double? watts = GetPower(_device, out uint mw) == 0 ? mw / 1000.0 : null;
             // Clock type 0 is graphics and 2 is memory. The values are in MHz.
-            int? cgpu = GetClock(_device, 0, out uint core) == 0 ? (int)core : null;
-            int? mgpu = GetClock(_device, 2, out uint mem) == 0 ? (int)mem : null;
+            int? coreMhz = GetClock(_device, 0, out uint core) == 0 ? (int)core : null;
+            int? memoryMhz = GetClock(_device, 2, out uint mem) == 0 ? (int)mem : null;
             long? used = null, total = null;
             if (GetMemory(_device, out var m) == 0)
             {
@@ -101,7 +101,7 @@ public sealed class NvmlGpuSource : IGpuSource, IDisposable
                 total = (long)m.Total;
             }
             int? fan = GetFan(_device, out uint fanPct) == 0 ? (int)fanPct : null;
-            return new GpuStats(_name, temp, load, watts, cgpu, mgpu, used, total, fan);
+            return new GpuStats(_name, temp, load, watts, coreMhz, memoryMhz, used, total, fan);
         }
     }
 
