@@ -103,7 +103,7 @@ public sealed partial class PdhCounterSource : ICounterSource, IDisposable
 
             // Frequency-scaled load: Processor Frequency times % Processor Performance, the
             // latter a two-sample counter with its own previous-sample dictionary.
-            double adjustedLoadPct = 0;
+            double effectiveMhz = 0;
             if (perf is not null && freq is not null
                 && perf.Contains(instance.InstanceName) && freq.Contains(instance.InstanceName))
             {
@@ -116,11 +116,11 @@ public sealed partial class PdhCounterSource : ICounterSource, IDisposable
                 _prevPerf[instance.InstanceName] = perfNow;
 
                 // RawValue is the frequency in MHz and performance is a percentage, so 3000 MHz at
-                // 110% gives 3300. Despite the name, the result is in MHz units, not a percentage.
-                adjustedLoadPct = freq[instance.InstanceName].RawValue * performance / 100.0;
+                // 110% gives 3300. The result is in MHz, not a percentage.
+                effectiveMhz = freq[instance.InstanceName].RawValue * performance / 100.0;
             }
 
-            rows.Add(new CpuCounterRow(cpu, pct, isParked, adjustedLoadPct));
+            rows.Add(new CpuCounterRow(cpu, pct, isParked, effectiveMhz));
         }
         return rows;
     }
