@@ -62,9 +62,9 @@ public static class InstalledDriversReader
                     : provider.Contains("Intel", StringComparison.OrdinalIgnoreCase) ? GpuVendor.Intel
                     : GpuVendor.Unknown;
                 // Discrete cards rank first, integrated graphics last.
-                var rank2 = v switch { GpuVendor.Nvidia => 0, GpuVendor.Amd when name.Contains("RX") => 1, GpuVendor.Intel when name.Contains("Arc") => 2, GpuVendor.Amd => 3, GpuVendor.Intel => 4, _ => 5 };
+                var rank = v switch { GpuVendor.Nvidia => 0, GpuVendor.Amd when name.Contains("RX") => 1, GpuVendor.Intel when name.Contains("Arc") => 2, GpuVendor.Amd => 3, GpuVendor.Intel => 4, _ => 5 };
                 // Empty when the key has no RadeonSoftwareVersion value.
-                cards.Add((rank2, v, name, version, k?.GetValue("RadeonSoftwareVersion") as string ?? ""));
+                cards.Add((rank, v, name, version, k?.GetValue("RadeonSoftwareVersion") as string ?? ""));
             }
             catch { }
         }
