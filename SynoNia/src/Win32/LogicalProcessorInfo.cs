@@ -9,7 +9,7 @@ namespace SynoNia.Win32;
 public static class LogicalProcessorInfo
 {
     // RelationAll: every structure type, in the flat layout the parser walks.
-    private const int RelationAll = unchecked((int)0xFFFF);
+    private const int RelationAll = 0xFFFF;
 
     /// <summary>Raw bytes of GetLogicalProcessorInformationEx; throws when the call fails.</summary>
     public static byte[] ReadBuffer()
