@@ -73,7 +73,7 @@ public sealed class HotkeyService : IDisposable
         var refused = new List<string>();
         // Ids restart at 1 on every Apply, which is safe only because all earlier ids were
         // unregistered just above.
-        var id_ = 1;
+        var nextId = 1;
         // Cleared so that a push-to-talk binding that was removed or refused leaves HoldPushToTalk
         // doing nothing.
         _pushToTalk = null;
@@ -115,7 +115,7 @@ public sealed class HotkeyService : IDisposable
             {
                 continue;
             }
-            var hotkeyId = id_++;
+            var hotkeyId = nextId++;
             // No-repeat: holding down a toggle would otherwise fire it on every autorepeat.
             if (RegisterHotKey(_window.Handle, hotkeyId, (uint)hotkey.Modifiers | ModNoRepeat, (uint)hotkey.VirtualKey))
             {
