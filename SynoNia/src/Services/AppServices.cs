@@ -14,7 +14,6 @@ using SynoNia.Core.Telemetry;
 using SynoNia.Core.Topology;
 using SynoNia.Streaming.Twitch;
 using SynoNia.Win32;
-using S = SynoNia.Core.Pinning.CpuPlanSettings;
 using Tp = SynoNia.Core.Topology.Topology;
 
 namespace SynoNia.Services;
@@ -88,7 +87,7 @@ public sealed class AppServices
         };
         // A CPU list that cannot be parsed becomes an empty mask of 0.
         ulong cpus = CpuPlan.ParseCpus(Settings.MelvitraCpus, Topology.LogicalCpuCount) ?? 0;
-        CpuPlan = CpuPlan.For(Topology, new S(cores, cpus, Settings.BackgroundCores));
+        CpuPlan = CpuPlan.For(Topology, new CpuPlanSettings(cores, cpus, Settings.BackgroundCores));
     }
 
     public TelemetrySampler Sampler { get; }
