@@ -1605,7 +1605,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         StatusText = st switch
         {
             StreamState.Starting => _svc.Attempt > 1
-                ? $"Connecting to the site… (attempt {_svc.Attempt} of 3)"
+                ? $"Connecting to the site… (attempt {_svc.Attempt} of {StreamService.MaxAttempts})"
                 : "Connecting to the site…",
             // Said here because it is not obvious which sound device was picked.
             StreamState.Live => "You are live." + (_svc.Engine.AudioDevice is { } a
@@ -1853,7 +1853,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
     partial void OnAudienceIndexChanged(int value) => SaveProfile();
 
-    void sl(object? sender, EventArgs e) => Tick();
+    void OnTimerTick(object? sender, EventArgs e) => Tick();
 
     /// <summary>A labelled wire value offered in a selector.</summary>
     public sealed record Choice(string Label, int Value);
