@@ -693,10 +693,10 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         string CycleTarget()
         {
             var scene = C.ProgramScene!;
-            var child = Layers.FirstOrDefault(l => l.ItemId == row.ItemId)?.FolderId;
+            var folderId = Layers.FirstOrDefault(l => l.ItemId == row.ItemId)?.FolderId;
             // Peers are the layers at the same level: the members of the same folder, or all of
             // the scene's items when the row has no folder.
-            var peers = string.IsNullOrEmpty(child) ? scene.Items.Select(i => i.Id).ToList() : LayerTree.Members(scene, child).Select(i => i.Id).ToList();
+            var peers = string.IsNullOrEmpty(folderId) ? scene.Items.Select(i => i.Id).ToList() : LayerTree.Members(scene, folderId).Select(i => i.Id).ToList();
             var i = peers.IndexOf(row.ItemId) + by;
             if (i >= 0 && i < peers.Count)
             {
@@ -704,7 +704,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
             }
             // Past either end of the peers, the target falls back to a top-level row. If no such
             // row exists, it falls back to the layer itself.
-            return string.IsNullOrEmpty(child) ? (by > 0 ? Layers.FirstOrDefault(l => string.IsNullOrEmpty(l.FolderId) && l.ItemId != row.ItemId)?.ItemId ?? row.ItemId : row.ItemId)
+            return string.IsNullOrEmpty(folderId) ? (by > 0 ? Layers.FirstOrDefault(l => string.IsNullOrEmpty(l.FolderId) && l.ItemId != row.ItemId)?.ItemId ?? row.ItemId : row.ItemId)
                                  : (by < 0 ? Layers.FirstOrDefault(l => string.IsNullOrEmpty(l.FolderId))?.ItemId ?? row.ItemId : row.ItemId);
         }
     }
