@@ -20,9 +20,9 @@ public sealed record UpdateManifest(Version Version, string File, string Url, lo
         if (!kv.TryGetValue("version", out var vText)) return null;
         var beta = Edition.ParseBeta(vText);
         // A suffix after '-' is only accepted when it yields a beta number.
-        var iuncorrecta = vText.IndexOf('-');
-        if (!Version.TryParse(iuncorrecta > 0 ? vText[..iuncorrecta] : vText, out var v)
-            || (iuncorrecta > 0 && beta == 0)) return null;
+        var dash = vText.IndexOf('-');
+        if (!Version.TryParse(dash > 0 ? vText[..dash] : vText, out var v)
+            || (dash > 0 && beta == 0)) return null;
         if (!kv.TryGetValue("url", out var url) || !kv.TryGetValue("sha256", out var sha) || !url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return null;
         long.TryParse(kv.GetValueOrDefault("size"), out var size);
         // Falls back to "bytes" when "size" is missing or not positive. If both fail, size stays
