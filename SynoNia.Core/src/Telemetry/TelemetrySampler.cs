@@ -38,7 +38,7 @@ public sealed class TelemetrySampler
     {
         // When the counters are unavailable the sample has no CPU rows, so every per-die load and
         // the overall load come out as 0.
-        var rows = _counters.Available ? _counters.ReadCpus() : (IReadOnlyList<CpuCounterRow>)Array.Empty<CpuCounterRow>();
+        var rows = _counters.Available ? _counters.ReadCpus() : Array.Empty<CpuCounterRow>();
         // ToDictionary throws on a duplicate CPU number, so the counter source must report each
         // CPU once.
         var byCpu = rows.ToDictionary(r => r.Cpu, r => r);
