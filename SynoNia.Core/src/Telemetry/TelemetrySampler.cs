@@ -62,7 +62,7 @@ public sealed class TelemetrySampler
         }).ToList();
 
         var (ramUsed, ramTotal) = _counters.ReadRam();
-        var (rvUsed, rvTotal) = _counters.ReadVram();
+        var (vramUsed, vramTotal) = _counters.ReadVram();
 
         // Optional GPU source: its VRAM values win over the counters where it has them.
         GpuStats? gpu = null;
@@ -73,8 +73,8 @@ public sealed class TelemetrySampler
         {
             // A null field from the GPU keeps the counter value, so a partial GPU reading only
             // overrides what it has.
-            rvUsed = gpu.VramUsedBytes ?? rvUsed;
-            rvTotal = gpu.VramTotalBytes ?? rvTotal;
+            vramUsed = gpu.VramUsedBytes ?? vramUsed;
+            vramTotal = gpu.VramTotalBytes ?? vramTotal;
         }
 
         // Optional CPU sensors.
@@ -102,7 +102,7 @@ public sealed class TelemetrySampler
         // Counters are reported available only if at least one CPU row came back.
         return new Snapshot(DateTimeOffset.Now, cpus, ccds,
             cpus.Count == 0 ? 0 : cpus.Average(c => c.Load),
-            ramUsed, ramTotal, rvUsed, rvTotal, gameStatus, _counters.Available && cpus.Count > 0,
+            ramUsed, ramTotal, vramUsed, vramTotal, gameStatus, _counters.Available && cpus.Count > 0,
             gpu, sensors);
     }
 }
