@@ -14,7 +14,7 @@ namespace SynoNia.Views;
 
 public partial class TalkieHost : UserControl
 {
-    // The page floats as a sidebar over the other pages (TALKIE 2.20) instead of filling the view.
+    // The page floats as a sidebar over the other pages instead of filling the view.
     public static readonly DependencyProperty SidebarProperty = DependencyProperty.Register(
         nameof(Sidebar), typeof(bool), typeof(TalkieHost),
         new PropertyMetadata(false, (d, _) => ((TalkieHost)d).SendLayout()));
@@ -78,7 +78,7 @@ public partial class TalkieHost : UserControl
 
     private void SendTheme()
     {
-        // The TALKIE colour follows the HQ theme (TALKIE 2.17).
+        // The TALKIE colour follows the HQ theme.
         if (!_pageReady) return;
         var core = _web?.CoreWebView2;
         if (core is null || !TalkieOrigin.IsTalkiePage(core.Source)) return;
@@ -94,7 +94,7 @@ public partial class TalkieHost : UserControl
         catch { /* too early */ }
     }
 
-    /// <summary>Tells the page whether it sits as a sidebar (TALKIE 2.20).</summary>
+    /// <summary>Tells the page whether it sits as a sidebar.</summary>
     private void SendLayout()
     {
         if (!_pageReady) return;
@@ -293,7 +293,7 @@ public partial class TalkieHost : UserControl
         App.Services.Log.Log("talkie: page closed (switched off in Settings)");
     }
 
-    /// <summary>The page's SIGN OUT button: ask first, then drop the session (TALKIE 2.15).
+    /// <summary>The page's SIGN OUT button: ask first, then drop the session.
     /// "switch" asks to switch to another account instead of a plain sign-out.</summary>
     private async Task SignOutFromPageAsync(bool switching)
     {
@@ -363,7 +363,7 @@ public partial class TalkieHost : UserControl
                     SendDiscordServers();
                     break;
                 case "open-discord":
-                    // The in-app DISCORD tab (TALKIE 2.16): a server page goes straight to that server.
+                    // The in-app DISCORD tab: a server page goes straight to that server.
                     if (msg.GuildId.Length > 0) _vm?.ShowDiscordServer(msg.GuildId);
                     else _vm?.ShowDiscord();
                     break;
@@ -399,14 +399,14 @@ public partial class TalkieHost : UserControl
                     }
                     break;
                 case "go-live-options":
-                    // The capture sources for the New broadcast form (TALKIE 2.10), answered to the page.
+                    // The capture sources for the New broadcast form, answered to the page.
                     if (_vm is null) break;
                     var goCore = _web?.CoreWebView2;
                     if (goCore is not null && TalkieOrigin.IsTalkiePage(goCore.Source))
                         goCore.PostWebMessageAsJson(_vm.GoLiveOptions());
                     break;
                 case "go-live":
-                    // Clicked in the lobby form, with the chosen capture source (TALKIE 2.19).
+                    // Clicked in the lobby form, with the chosen capture source.
                     if (msg.Mode == "start") _vm?.QuickGoLiveAsync(msg.Capture);
                     else if (msg.Mode == "stop") _vm?.StopStreamAsync();
                     else _vm?.OpenGoLive(capture: msg.Capture);
@@ -425,7 +425,7 @@ public partial class TalkieHost : UserControl
         }
     }
 
-    /// <summary>Clicking a TALKIE notification shows the tab and opens the peer's Home on the page (TALKIE 2.36).</summary>
+    /// <summary>Clicking a TALKIE notification shows the tab and opens the peer's Home on the page.</summary>
     private void OpenHome(int peer)
     {
         _vm?.ShowTalkie();
@@ -436,7 +436,7 @@ public partial class TalkieHost : UserControl
         catch { /* too early */ }
     }
 
-    /// <summary>Watches for a compatible game (TALKIE 2.17) while the page is open: five seconds, and only a
+    /// <summary>Watches for a compatible game while the page is open: five seconds, and only a
     /// message when the answer changes (nothing == "").</summary>
     private void WatchTheGame()
     {
@@ -461,7 +461,7 @@ public partial class TalkieHost : UserControl
         _gameTimer.Start();
     }
 
-    /// <summary>The native sign-in form of the TALKIE tab (TALKIE 2.23).</summary>
+    /// <summary>The native sign-in form of the TALKIE tab.</summary>
     private void ShowSignIn(bool signedOut)
     {
         SignInPanel.Visibility = signedOut ? Visibility.Visible : Visibility.Collapsed;
@@ -536,7 +536,7 @@ public partial class TalkieHost : UserControl
             json = session is null
                 ? TalkieMessages.SignedOut()
                 : TalkieMessages.Session(session);
-            // Signed out inside the page (TALKIE 2.22): TALKIE and Stream end together, show the form.
+            // Signed out inside the page: TALKIE and Stream end together, show the form.
             ShowSignIn(session is null);
             if (session is null)
             {
