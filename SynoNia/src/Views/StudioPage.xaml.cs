@@ -473,27 +473,27 @@ public partial class StudioPage : UserControl
         // disabled when the filter clipboard is empty.
         bool hasFilters = editor.Filters.Count > 0;
 
-        menu.Items.Add(pt("Copy these filters", editor.CopyFilters, hasFilters));
-        menu.Items.Add(pt("Paste filters (under these)", editor.PasteFilters, FilterClipboard.HasFilters));
+        menu.Items.Add(ActionItem("Copy these filters", editor.CopyFilters, hasFilters));
+        menu.Items.Add(ActionItem("Paste filters (under these)", editor.PasteFilters, FilterClipboard.HasFilters));
         menu.Items.Add(new Separator());
-        menu.Items.Add(pt("Save these filters as a preset…", () => editor.StartPresetCommand.Execute(null), hasFilters));
+        menu.Items.Add(ActionItem("Save these filters as a preset…", () => editor.StartPresetCommand.Execute(null), hasFilters));
 
         if (editor.Presets.Count > 0)
         {
             menu.Items.Add(new MenuItem { Header = "Use a preset (replaces these filters)", IsEnabled = false, FontSize = 11 });
             foreach (var preset in editor.Presets)
-                menu.Items.Add(pt(preset.Name, () => editor.UsePreset(preset), tip:
+                menu.Items.Add(ActionItem(preset.Name, () => editor.UsePreset(preset), tip:
                     string.Join(" → ", preset.Filters.Select(f => FilterCatalog.Of(f.Kind).Name))));
             var del = new MenuItem { Header = "Delete a preset" };
             foreach (var preset in editor.Presets)
-                del.Items.Add(pt(preset.Name, () => editor.DeletePreset(preset)));
+                del.Items.Add(ActionItem(preset.Name, () => editor.DeletePreset(preset)));
             menu.Items.Add(del);
         }
 
         menu.IsOpen = true;
     }
 
-    internal static MenuItem pt(string header, Action act, bool enabled = true, string? tip = null)
+    internal static MenuItem ActionItem(string header, Action act, bool enabled = true, string? tip = null)
     {
         var mi = new MenuItem { Header = header, IsEnabled = enabled, ToolTip = tip };
         mi.Click += (_, _) => act();
