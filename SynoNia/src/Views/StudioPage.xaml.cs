@@ -124,7 +124,7 @@ public partial class StudioPage : UserControl
     private void RenameBox_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key is Key.Enter or Key.Escape)
-            if (sender is TextBox { DataContext: SceneRow row } d)
+            if (sender is TextBox { DataContext: SceneRow row })
             {
                 Vm?.FinishRename(row);
                 e.Handled = true;
@@ -135,7 +135,7 @@ public partial class StudioPage : UserControl
     private void LayerRenameBox_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key is Key.Enter or Key.Escape)
-            if (sender is TextBox { DataContext: LayerRow row } d)
+            if (sender is TextBox { DataContext: LayerRow row })
             {
                 Vm?.FinishLayerRename(row, cancel: e.Key == Key.Escape);
                 e.Handled = true;
@@ -240,7 +240,7 @@ public partial class StudioPage : UserControl
         if (row is LayerRow { IsRenaming: true } or SceneRow { IsRenaming: true }) return;
         // The payload carries only the id under a list-specific format, so the layer list ignores
         // a dragged scene and the scene list ignores a dragged layer.
-        var data = (row as LayerRow) is { } lr
+        var data = row is LayerRow lr
             ? new DataObject("melvitra-layer", lr.ItemId)
             : new DataObject("melvitra-scene", ((SceneRow)row).Id);
         // ClearHints runs in finally so markers are removed even when the drag is cancelled or
