@@ -41,7 +41,7 @@ public partial class StreamChatHost : UserControl
     /// <summary>
     /// Null when the control is not in a window or the window's DataContext is not a MainViewModel.
     /// </summary>
-    private MainViewModel? Vm => (Window.GetWindow(this) as FrameworkElement)?.DataContext as MainViewModel;
+    private MainViewModel? Vm => Window.GetWindow(this)?.DataContext as MainViewModel;
 
     /// <summary>
     /// Resolves the channel to use: 1) the one the user typed this session, 2) the Twitch login of
