@@ -55,13 +55,13 @@ public class AppStreamTests
     {
         using var dir = new TempDir();
         var docs = new FolderDocs(dir.Path);
-        new StreamStore(docs, protect: false).Save(new StreamProfile { Server = "file:/tmp/out.flv", TwitchLogin = "ana", TwitchEnhanced = true });
-        new StreamStore(docs, protect: true).Save(new StreamProfile());
+        new StreamStore(docs, readOnly: false).Save(new StreamProfile { Server = "file:/tmp/out.flv", TwitchLogin = "ana", TwitchEnhanced = true });
+        new StreamStore(docs, readOnly: true).Save(new StreamProfile());
 
-        var back = new StreamStore(docs, protect: false).Load();
+        var back = new StreamStore(docs, readOnly: false).Load();
 
         Assert.Equal(("file:/tmp/out.flv", "ana", true), (back.Server, back.TwitchLogin, back.TwitchEnhanced));
         docs.Write(DocNames.Stream, "{ broken");
-        Assert.Equal(new StreamProfile().Server, new StreamStore(docs, protect: false).Load().Server);
+        Assert.Equal(new StreamProfile().Server, new StreamStore(docs, readOnly: false).Load().Server);
     }
 }

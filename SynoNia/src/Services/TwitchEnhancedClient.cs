@@ -36,7 +36,7 @@ public static class TwitchEnhancedClient
         try
         {
             using var store = new FolderDocs(DataFolders.Resolve(), readOnly: true);
-            var profile = new StreamStore(store, protect: true).Load();
+            var profile = new StreamStore(store, readOnly: true).Load();
             var tokenJson = StreamStore.Unprotect(profile.TwitchEnc);
             var tokens = tokenJson.Length > 0 ? JsonSerializer.Deserialize<TwitchTokens>(tokenJson) : null;
             if (tokens is null || profile.TwitchUserId.Length == 0)
@@ -257,7 +257,7 @@ public static class TwitchEnhancedClient
         try
         {
             using var store = new FolderDocs(DataFolders.Resolve(), readOnly: true);
-            var profile = new StreamStore(store, protect: true).Load();
+            var profile = new StreamStore(store, readOnly: true).Load();
             var tokenJson = StreamStore.Unprotect(profile.TwitchEnc);
             var tokens = tokenJson.Length > 0 ? JsonSerializer.Deserialize<TwitchTokens>(tokenJson) : null;
             if (tokens is null || profile.TwitchUserId.Length == 0)

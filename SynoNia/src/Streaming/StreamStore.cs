@@ -9,9 +9,9 @@ namespace SynoNia.Streaming;
 /// <summary>
 /// The stream profile in the "stream" document. Keys and tokens go in protected (DPAPI, this
 /// Windows account only) through <see cref="Protect"/>; loading and saving never see them in the
-/// clear. With <c>protect</c> set the document is only read, never written.
+/// clear. With <c>readOnly</c> set the document is only read, never written.
 /// </summary>
-public sealed class StreamStore(IDocs docs, bool protect)
+public sealed class StreamStore(IDocs docs, bool readOnly)
 {
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
 
@@ -26,7 +26,7 @@ public sealed class StreamStore(IDocs docs, bool protect)
 
     public void Save(StreamProfile profile)
     {
-        if (protect) return;
+        if (readOnly) return;
         docs.Write(DocNames.Stream, JsonSerializer.Serialize(profile, Options));
     }
 
