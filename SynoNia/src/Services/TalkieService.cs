@@ -11,7 +11,7 @@ namespace SynoNia.Services;
 /// </summary>
 public sealed class TalkieService : IDisposable
 {
-    private AppServices s;
+    private readonly AppServices _s;
     private readonly HttpClient _http;
     /// <summary>
     /// Serialises GetSessionAsync, so callers arriving together share one fetch instead of each
@@ -25,7 +25,7 @@ public sealed class TalkieService : IDisposable
 
     public TalkieService(AppServices s)
     {
-        this.s = s;
+        _s = s;
         // One client for every TalkieApi built by Api(); the 10-second timeout applies to every
         // call.
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -67,7 +67,7 @@ public sealed class TalkieService : IDisposable
         // raise VoiceChanged but are not logged.
         var enter = (v is null) != (Voice is null) || v?.Room != Voice?.Room;
         Voice = v;
-        if (enter) s.Log.Log(v is null ? "talkie: left the voice room" : $"talkie: in a voice room");
+        if (enter) _s.Log.Log(v is null ? "talkie: left the voice room" : $"talkie: in a voice room");
         // A throwing handler does not reach the caller.
         try { VoiceChanged?.Invoke(); } catch { }
     }
@@ -139,7 +139,7 @@ public sealed class TalkieService : IDisposable
             if (await GetSessionAsync() is { } s)
                 await Api().StreamStateAsync(s.Token, channelId, live);
         }
-        catch (Exception ex) { s.Log.Log("talkie: stream state not told: " + ex.Message); }
+        catch (Exception ex) { _s.Log.Log("talkie: stream state not told: " + ex.Message); }
     }
 
     /// <summary>
@@ -166,7 +166,7 @@ public sealed class TalkieService : IDisposable
     // call actually uses.
     private TalkieApi Api()
     {
-        var server = s.Stream.Profile.Server;
+        var server = _s.Stream.Profile.Server;
         return new TalkieApi(_http, server.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? server : "https://talkie-server.example");
     }
 
@@ -176,7 +176,7 @@ public sealed class TalkieService : IDisposable
         _http.Dispose();
     }
 
-    public bool SignedIn => s.Stream.Profile.SignedIn;
+    public bool SignedIn => _s.Stream.Profile.SignedIn;
 
     /// <summary>
     /// The session for the signed-in account, refreshing it when it is nearly spent.
@@ -187,7 +187,7 @@ public sealed class TalkieService : IDisposable
         await _gate.WaitAsync();
         try
         {
-            var profile = s.Stream.Profile;
+            var profile = _s.Stream.Profile;
             // Signing out also drops the cached session.
             if (!profile.SignedIn) { _session = null; return null; }
 
@@ -208,7 +208,7 @@ public sealed class TalkieService : IDisposable
 
             _session = await Api().SessionAsync(key);
             _sessionFor = profile.Username;
-            s.Log.Log($"talkie: session for {_session.User.Username} until {_session.ExpiresAt.LocalDateTime:HH:mm}");
+            _s.Log.Log($"talkie: session for {_session.User.Username} until {_session.ExpiresAt.LocalDateTime:HH:mm}");
             return _session;
         }
         finally { _gate.Release(); }
