@@ -606,8 +606,8 @@ public sealed class StreamService : IDisposable
         var canvas = _s.Studio.Collection.Canvas;
         // Whether the frame size is already acceptable for this codec and encoder is passed to
         // StreamSizes.Frame, which picks the output size from the canvas and the requested size.
-        var already = settings.Codec == StreamCodec.H264 || settings.Encoder == StreamEncoder.Amf;
-        var (w, h) = StreamSizes.Frame(canvas.Width, canvas.Height, settings.Width, settings.Height, already);
+        var fitInside = settings.Codec == StreamCodec.H264 || settings.Encoder == StreamEncoder.Amf;
+        var (w, h) = StreamSizes.Frame(canvas.Width, canvas.Height, settings.Width, settings.Height, fitInside);
         var fps = StreamRates.CleanFps(settings.Fps);
         // With GPU encoding on, the studio hands over its own rungs ready encoded.
         var gpu = Profile.GpuEncode
