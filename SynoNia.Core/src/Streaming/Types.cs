@@ -49,31 +49,22 @@ public enum StreamCodec { H264, Hevc, Av1 }
 /// <summary>How the video bitrate is held: constant, variable with a peak, or an average.</summary>
 public enum RateControl { Cbr, Vbr, Abr }
 
-/// <summary>
-/// Where a stream goes. OwnPage is another name for Site (the site's own channel page),
-/// TalkieOnly for Talkie (the voice room), Local for Custom (a server of your own).
-/// </summary>
+/// <summary>Where a stream goes: the site's own channel page, Talkie (the voice room), Twitch, YouTube, or a server of your own.</summary>
 public enum Destination
 {
     Site,
-    OwnPage = Site,
     Talkie,
-    TalkieOnly = Talkie,
     Twitch,
     YouTube,
     Custom,
-    Local = Custom,
 }
 
-/// <summary>The video encoder: NVIDIA's, AMD's, or x264 on the CPU. NvEnc, X264Cpu and Cpu are other names.</summary>
+/// <summary>The video encoder: NVIDIA's, AMD's, or x264 on the CPU.</summary>
 public enum StreamEncoder
 {
     Nvenc,
-    NvEnc = Nvenc,
     Amf,
     X264,
-    X264Cpu = X264,
-    Cpu = X264,
 }
 
 public sealed record IngestTarget(IngestProtocol Protocol, string Url, string Secret,

@@ -3,8 +3,7 @@ using System.Globalization;
 namespace SynoNia.Core.Studio;
 
 /// <summary>
-/// What a source shows. The canonical names come first, in this order: JSON writes the first
-/// name of a value and reads every name. Game and Display stand lowest, and
+/// What a source shows, in this order: Game and Display stand lowest, and
 /// <c>kind &lt;= SourceKind.Display</c> means the source fills the canvas.
 /// </summary>
 public enum SourceKind
@@ -18,17 +17,6 @@ public enum SourceKind
     Video,
     /// <summary>A web page, also the built-in alerts and chat overlays (setting "builtIn").</summary>
     Browser,
-
-    StationCamera = Game,
-    Capture = Game,
-    Monitor = Display,
-    Picture = Image,
-    WebCam = Webcam,
-    Camera = Webcam,
-    BrowserSource = Browser,
-    Web = Browser,
-    WebPage = Browser,
-    Builtin = Browser,
 }
 
 /// <summary>

@@ -52,9 +52,9 @@ public sealed class TwitchEventsService : IDisposable
         try
         {
             var col = _s.Studio.Collection;
-            var alerts = col.Sources.Any(x => x.Kind == SourceKind.BrowserSource
+            var alerts = col.Sources.Any(x => x.Kind == SourceKind.Browser
                                               && x.Get("builtIn", "") == "alerts");
-            var chat = col.Sources.Any(x => x.Kind == SourceKind.BrowserSource
+            var chat = col.Sources.Any(x => x.Kind == SourceKind.Browser
                                             && x.Get("builtIn", "") == "chat");
             var need = (alerts || chat) && _twitch.Connected && _twitch.UserId.Length > 0;
             // When no connection is needed the wanted tuple is the default, so a second pass with

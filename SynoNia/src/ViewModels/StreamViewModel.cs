@@ -176,10 +176,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     public string EditingName => Name(EditFor);
     public bool IsEditingTwitch => EditFor == Destination.Twitch;
     public bool IsEditingYouTube => EditFor == Destination.YouTube;
-    /// <summary>
-    /// Destination.Local is the custom server.
-    /// </summary>
-    public bool IsEditingCustom => EditFor == Destination.Local;
+    public bool IsEditingCustom => EditFor == Destination.Custom;
     public bool IsEditingSiteOrTalkie => EditFor is Destination.Site or Destination.Talkie;
 
     /// <summary>
@@ -617,14 +614,14 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         OutputAdvice = EnhancedDecides ? "" : PlatformRules.Advice(EditFor, o, codec == StreamCodec.H264, c?.Width ?? 0, c?.Height ?? 0);
         // Three codec texts cover YouTube with an encoder other than NvEnc, Twitch with Enhanced
         // Broadcasting, and H.264 for everything else.
-        CodecText = EditFor is Destination.YouTube && enc != StreamEncoder.NvEnc
+        CodecText = EditFor is Destination.YouTube && enc != StreamEncoder.Nvenc
             ? "Codec: " + PlatformRules.CodecName(codec) + " (YouTube takes AV1 and HEVC; the best one your graphics card makes is used)"
             : EditFor is Destination.Twitch && _svc.Profile.TwitchEnhanced
                 ? "Codec: Enhanced Broadcasting: Twitch picks them (HEVC for 1440p, H.264 for the other qualities)"
                 : "Codec: H.264" + (EditFor is Destination.Twitch ? " (the only one Twitch takes without Enhanced Broadcasting)" : "");
         // The note about the graphics card is added only for platform destinations whose encoder
         // here is not NvEnc.
-        CodecText += " · encoder: " + EncoderName(enc) + (IsPlatform(EditFor) && enc != StreamEncoder.NvEnc
+        CodecText += " · encoder: " + EncoderName(enc) + (IsPlatform(EditFor) && enc != StreamEncoder.Nvenc
             ? " (Twitch, YouTube and your own server always use the graphics card when it has an encoder)" : "");
         // PresetText depends on the encoder and the destination, so it is raised here as well as
         // on GoLiveTo changes.
@@ -678,7 +675,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
         BuildEncoders(null);
         // A saved voice-room destination is not reused while that destination is hidden. It falls
         // back to the site, so the page never opens on a target it does not show.
-        GoLiveTo = p.Destination == Destination.TalkieOnly && !ShowTalkieDestination
+        GoLiveTo = p.Destination == Destination.Talkie && !ShowTalkieDestination
             ? Destination.Site
             : p.Destination;
         editFor = GoLiveTo;
@@ -766,7 +763,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     public bool IsTwitch => GoLiveTo == Destination.Twitch;
     public bool IsYouTube => GoLiveTo == Destination.YouTube;
     public bool IsCustomTarget => GoLiveTo == Destination.Custom;
-    public bool IsTalkieTarget => GoLiveTo == Destination.TalkieOnly;
+    public bool IsTalkieTarget => GoLiveTo == Destination.Talkie;
 
     /// <summary>The preset, in plain words of what will be sent.</summary>
     public string PresetText
@@ -1286,13 +1283,13 @@ public partial class StreamViewModel : ObservableObject, IDisposable
             if (p.EncoderChosen)
             {
                 var enc = Encoders.FirstOrDefault(e => e.Value == p.Encoder);
-                if (enc is not null) { SelectedEncoder = enc; IsCpuMode = enc.Value == StreamEncoder.X264Cpu; }
+                if (enc is not null) { SelectedEncoder = enc; IsCpuMode = enc.Value == StreamEncoder.X264; }
             }
             foreach (var c in Cores)
                 c.IsOn = (p.CpuMask & (1UL << c.Cpu)) != 0;
             // A stored Talkie destination becomes OwnPage when Talkie is not offered.
             GoLiveTo = p.Destination == Destination.Talkie && !ShowTalkieDestination
-                ? Destination.OwnPage
+                ? Destination.Site
                 : p.Destination;
             _loading = was;
             LoadOutput();
@@ -1421,7 +1418,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
 
             var encoder = EncoderFor(GoLiveTo);
             var cpus = CoreMask.FromIndices(Cores.Where(c => c.IsOn).Select(c => c.Cpu));
-            if (encoder == StreamEncoder.X264Cpu && cpus == 0)
+            if (encoder == StreamEncoder.X264 && cpus == 0)
             {
                 ErrorText = "Tick at least one CPU for the encoder.";
                 return;
@@ -1432,7 +1429,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
                 Encoder = encoder,
                 OutputIndex = Math.Max(0, source.OutputIndex),
                 // Only x264 is pinned, so other encoders get no mask.
-                CpuMask = encoder == StreamEncoder.X264Cpu ? cpus : 0,
+                CpuMask = encoder == StreamEncoder.X264 ? cpus : 0,
                 X264Preset = SelectedPreset,
                 CaptureCursor = Cursor,
                 Audio = Audio,
@@ -1803,7 +1800,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     partial void OnSelectedEncoderChanged(EncoderOption? value)
     {
         // Computed before the loading check so CPU mode stays in step when a profile is loaded.
-        IsCpuMode = value is not null && value.Value == StreamEncoder.Cpu;
+        IsCpuMode = value is not null && value.Value == StreamEncoder.X264;
         if (!_loading && value is not null)
         {
             // Marks the encoder as picked by the user, which loading never does.

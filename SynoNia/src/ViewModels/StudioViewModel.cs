@@ -180,7 +180,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         Host.Update(c => c.Transition.Kind = value ? TransitionKind.Fade : TransitionKind.Cut);
     }
 
-    /// <summary>Camera namechange -> its resolutions into the second combo (and the chain onward).</summary>
+    /// <summary>Camera change -> its resolutions into the second combo (and the chain onward).</summary>
     partial void OnWebcamCameraChanged(string value)
     {
         // The _filling guard stops this refill from cascading again while a Fill method is
@@ -188,13 +188,13 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         if (!_filling) FillResolutions();
     }
 
-    /// <summary>Resolution namechange -> refill framerate (and format).</summary>
+    /// <summary>Resolution change -> refill framerate (and format).</summary>
     partial void OnWebcamResolutionChanged(string value)
     {
         if (!_filling) FillRates();
     }
 
-    /// <summary>Framerate namechange -> refill output format.</summary>
+    /// <summary>Framerate change -> refill output format.</summary>
     partial void OnWebcamFpsChanged(string value)
     {
         if (!_filling) FillFormats();
@@ -264,12 +264,12 @@ public partial class StudioViewModel : ObservableObject, IDisposable
                 row.Icon = src?.Kind switch
                 {
                     SourceKind.Window => "\uE737",
-                    SourceKind.Monitor => "\uE7F4",
-                    SourceKind.Picture => "\uEB9F",
+                    SourceKind.Display => "\uE7F4",
+                    SourceKind.Image => "\uEB9F",
                     SourceKind.Text => "\uE8D2",
-                    SourceKind.Camera => "\uE714",
-                    SourceKind.Capture => "\uE7FC",
-                    SourceKind.Builtin => src.Get("builtIn", "") switch { "alerts" => "\uEA8F", "chat" => "\uE8BD", _ => "\uE774" },
+                    SourceKind.Webcam => "\uE714",
+                    SourceKind.Game => "\uE7FC",
+                    SourceKind.Browser => src.Get("builtIn", "") switch { "alerts" => "\uEA8F", "chat" => "\uE8BD", _ => "\uE774" },
                     _ => "\uE714",
                 };
                 row.Visible = item.Visible;
@@ -810,7 +810,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
                 return;
             }
             var mode = CameraModes.Best(cam.Modes);
-            AddSource(SourceKind.WebCam, cam.Name, WebcamSettings(cam, mode), (item, c) =>
+            AddSource(SourceKind.Webcam, cam.Name, WebcamSettings(cam, mode), (item, c) =>
             {
                 // The camera gets a quarter of the canvas width and keeps the aspect of its chosen
                 // mode, with margins of 1/40 and 1/30 of the canvas. On a 1920×1080 canvas with a
@@ -995,7 +995,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
             OpenVideoCard(src.Id);
             return;
         }
-        if (src.Kind == SourceKind.Web)
+        if (src.Kind == SourceKind.Browser)
         {
             // Built-in web sources each have their own form. Any other web source gets the plain
             // address form.
@@ -1013,7 +1013,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
             }
             return;
         }
-        if (src.Kind == SourceKind.WebCam)
+        if (src.Kind == SourceKind.Webcam)
         {
             OpenWebcamCard(src.Id);
             return;
@@ -1186,7 +1186,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
             : Uri.TryCreate(address, UriKind.Absolute, out var link) ? link.Host : "Web page";
         if (_editWebId is null)
         {
-            AddSource(SourceKind.WebPage, name, settings, FullOnTop, false);
+            AddSource(SourceKind.Browser, name, settings, FullOnTop, false);
             return;
         }
         // The id is copied before the update runs, so the callback uses the source this card was
@@ -1462,7 +1462,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
         });
         // A camera card's filter card grows sliders for the camera's own controls.
         var src = C.Source(item.SourceId);
-        if (src?.Kind == SourceKind.Camera) ShowCameraControls(src.Id);
+        if (src?.Kind == SourceKind.Webcam) ShowCameraControls(src.Id);
     }
 
     /// <summary>Puts a camera's live controls and current values on its card, together
@@ -1650,14 +1650,14 @@ public partial class StudioViewModel : ObservableObject, IDisposable
             case "alerts":
                 // Alert and chat cards are web sources marked by the builtIn key; the new source
                 // is handed straight to its card editor.
-                OpenAlertsCard(AddSource(SourceKind.Web, "MELVITRA alerts", WebSize(new Dictionary<string, string>
+                OpenAlertsCard(AddSource(SourceKind.Browser, "MELVITRA alerts", WebSize(new Dictionary<string, string>
                 {
                     ["builtIn"] = "alerts"
                 }), FullOnTop, false));
                 break;
 
             case "chat":
-                OpenChatCard(AddSource(SourceKind.Web, "Chat", WebSize(new Dictionary<string, string>
+                OpenChatCard(AddSource(SourceKind.Browser, "Chat", WebSize(new Dictionary<string, string>
                 {
                     ["builtIn"] = "chat"
                 }), FullOnTop, false));
@@ -1729,7 +1729,7 @@ public partial class StudioViewModel : ObservableObject, IDisposable
 
             case "game":
                 // Game capture starts with no settings.
-                AddSource(SourceKind.StationCamera, "Game (auto)", new Dictionary<string, string>(), false, null);
+                AddSource(SourceKind.Game, "Game (auto)", new Dictionary<string, string>(), false, null);
                 break;
 
             case "text":
