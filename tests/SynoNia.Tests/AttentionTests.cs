@@ -23,8 +23,8 @@ public class AttentionTests
     public void Decide_DiscordPopupInfoInViewStillGetsTheBannerCard()
     {
         var view = new AttentionView(true, true, true);
-        var ways = Attention.Decide(new Notice(NoticeSource.DiscordPopup, NoticeKind.Info, "t", "b"), view, popupsOn: true);
-        Assert.Equal(NoticeWays.Banner, ways);
+        var ways = Attention.Decide(new Notice(NoticeSource.Discord, NoticeKind.Info, "t", "b"), view, popupsOn: true);
+        Assert.Equal(NoticeWays.Card, ways);
         Assert.Equal(NoticeWays.None, Attention.Decide(new Notice(NoticeSource.Discord, NoticeKind.Generic, "t", "b"), view, true));
     }
 }

@@ -24,7 +24,7 @@ public class HotkeyTests
         Assert.Equal(expected, Hotkey.Parse(text)?.ToString());
 
     [Theory]
-    [InlineData(HotkeyModifiers.Ctrl, 0x10, false)]    // a bare modifier press has no name
+    [InlineData(HotkeyModifiers.Control, 0x10, false)]    // a bare modifier press has no name
     [InlineData(HotkeyModifiers.None, 0x41, false)]
     [InlineData(HotkeyModifiers.Win, 0x41, true)]
     [InlineData(HotkeyModifiers.None, 0x6F, true)]

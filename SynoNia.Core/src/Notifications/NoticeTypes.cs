@@ -5,7 +5,6 @@ public enum NoticeSource
 {
     Talkie,
     Discord,
-    DiscordPopup = Discord,
 }
 
 /// <summary>What a notice is about: a message from someone, a call, plain information, or anything else (Generic).</summary>
@@ -25,7 +24,4 @@ public enum NoticeWays
     Card = 1,
     Toast = 2,
     Flash = 4,
-    Banner = Card,
-    DesktopBalloon = Toast,
-    TaskbarFlash = Flash,
 }

@@ -5,8 +5,6 @@ public enum MelvitraCores
 {
     /// <summary>The background CPUs the plan works out.</summary>
     Automatic,
-    /// <summary>The same as <see cref="Automatic"/>.</summary>
-    Auto = Automatic,
     /// <summary>Every core.</summary>
     All,
     /// <summary>The CPUs typed in the settings.</summary>

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace SynoNia.Core.Studio;
 
 /// <summary>
-/// What an audio channel carries. Source is the sound of a video source; Media is the same kind.
+/// What an audio channel carries. Source is the sound of a video source.
 /// </summary>
 public enum AudioKind
 {
@@ -13,8 +13,6 @@ public enum AudioKind
     Discord,
     Overlay,
     Source,
-
-    Media = Source,
 }
 
 /// <summary>

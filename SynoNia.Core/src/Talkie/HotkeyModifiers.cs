@@ -7,7 +7,6 @@ public enum HotkeyModifiers
     None = 0,
     Alt = 1,
     Control = 2,
-    Ctrl = Control,
     Shift = 4,
     Win = 8,
 }

@@ -83,7 +83,7 @@ public sealed class AppServices
         {
             "all" => MelvitraCores.All,
             "custom" => MelvitraCores.Custom,
-            _ => MelvitraCores.Auto,
+            _ => MelvitraCores.Automatic,
         };
         // A CPU list that cannot be parsed becomes an empty mask of 0.
         ulong cpus = CpuPlan.ParseCpus(Settings.MelvitraCpus, Topology.LogicalCpuCount) ?? 0;

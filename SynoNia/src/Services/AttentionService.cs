@@ -74,9 +74,9 @@ public sealed class AttentionService
         // An empty title falls back to "New message", e.g. "TALKIE · New message".
         var title = (notice.Source == NoticeSource.Talkie ? "TALKIE" : "DISCORD") + " · " +
             (notice.Title.Length > 0 ? notice.Title : "New message");
-        if (ways.HasFlag(NoticeWays.Banner))
+        if (ways.HasFlag(NoticeWays.Card))
             main.ShowNotice(new NoticeItem(notice.Source, title, notice.Body, onActivate));
-        if (ways.HasFlag(NoticeWays.DesktopBalloon))
+        if (ways.HasFlag(NoticeWays.Toast))
         {
             var now = DateTime.UtcNow;
             // Only popups are spaced: a notice within three seconds of the last popup of its
@@ -87,7 +87,7 @@ public sealed class AttentionService
                 App.ShowPopup(title, notice.Body, onActivate);
             }
         }
-        if (ways.HasFlag(NoticeWays.TaskbarFlash))
+        if (ways.HasFlag(NoticeWays.Flash))
             main.FlashTaskbar();
         // No sound when nothing was raised, so a notice fully suppressed by Decide stays silent
         // too.

@@ -458,7 +458,7 @@ public sealed class DiscordView
         if (!DiscordLinks.MayUseDevice(e.SenderOrigin) || DiscordPopups.IsPromo(heading)) return;
         // A click opens the Discord page and tells the page its alert was clicked.
         _s.Attention.Raise(
-            new Notice(NoticeSource.DiscordPopup, DiscordPopups.KindOf(heading), heading, n.Body ?? ""),
+            new Notice(NoticeSource.Discord, DiscordPopups.KindOf(heading), heading, n.Body ?? ""),
             () =>
             {
                 OpenDiscordPage();
@@ -486,7 +486,7 @@ public sealed class DiscordView
             await Task.Delay(2500);
             if (!DiscordUnreadCounter.ShowForRise(at, _lastNotification)) return;
             // The count is the one read when the title changed, not after the delay.
-            _s.Attention.Raise(new Notice(NoticeSource.DiscordPopup, NoticeKind.Generic,
+            _s.Attention.Raise(new Notice(NoticeSource.Discord, NoticeKind.Generic,
                 "New message",
                 state.Count == 1 ? "A new direct message or mention" : $"{state.Count} unread direct messages or mentions"),
                 OpenDiscordPage);

@@ -29,7 +29,7 @@ public partial class AudioRow : ObservableObject
     {
         AudioKind.GamePc => "Game / PC",
         AudioKind.Mic => SourceName.Length > 0 ? "Camera mic · " + SourceName : "Microphone",
-        AudioKind.Media => "Video · " + SourceName,
+        AudioKind.Source => "Video · " + SourceName,
         AudioKind.Overlay => "Overlay sound",
         AudioKind.Discord => "Discord voice",
         _ => "Talkie voice",
