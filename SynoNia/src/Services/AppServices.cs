@@ -14,7 +14,6 @@ using SynoNia.Core.Telemetry;
 using SynoNia.Core.Topology;
 using SynoNia.Streaming.Twitch;
 using SynoNia.Win32;
-using Tp = SynoNia.Core.Topology.Topology;
 
 namespace SynoNia.Services;
 
@@ -42,7 +41,7 @@ public sealed class AppServices
     public string DataDir { get; }
     public DataLayout Layout { get; }
     public IDocs Docs { get; }
-    public Tp Topology { get; }
+    public Topology Topology { get; }
     public GameStore Store { get; }
     public GameStore.Document Doc { get; }
     public SettingsStore SettingsStore { get; }
@@ -128,7 +127,7 @@ public sealed class AppServices
     /// <summary>Sources that failed, for the window to show the count.</summary>
     public IReadOnlyList<string> LastScanErrors { get; private set; } = Array.Empty<string>();
 
-    private AppServices(string dataDir, IDocs docs, Tp? pretendCpu, IProcessControl? proc,
+    private AppServices(string dataDir, IDocs docs, Topology? pretendCpu, IProcessControl? proc,
         IProcessTweaks? tweaks, Func<HashSet<string>?, SystemFacts>? facts)
     {
         DataDir = dataDir;
@@ -206,7 +205,7 @@ public sealed class AppServices
         if (changed) Store.Save(Doc);
     }
 
-    public static AppServices Create(string dataDir, IDocs docs, Tp? pretendCpu = null, IProcessControl? proc = null,
+    public static AppServices Create(string dataDir, IDocs docs, Topology? pretendCpu = null, IProcessControl? proc = null,
         IProcessTweaks? tweaks = null, Func<HashSet<string>?, SystemFacts>? facts = null) =>
         new AppServices(dataDir, docs, pretendCpu, proc, tweaks, facts);
 

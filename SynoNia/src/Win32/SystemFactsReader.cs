@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32;
 using SynoNia.Core.Checkup;
-using Tp = SynoNia.Core.Topology.Topology;
+using SynoNia.Core.Topology;
 
 namespace SynoNia.Win32;
 
@@ -23,7 +23,7 @@ public static class SystemFactsReader
         "*[System[((Provider[@Name='Display'] and EventID=4101) or (Provider[@Name='nvlddmkm'] and EventID=153)" +
         " or (Provider[@Name='Microsoft-Windows-Kernel-Power'] and EventID=41)) and TimeCreated[timediff(@SystemTime) <= 2592000000]]]";
 
-    public static SystemFacts Read(Tp topology, NvmlGpuSource gpu, HashSet<string>? bootTweaks)
+    public static SystemFacts Read(Topology topology, NvmlGpuSource gpu, HashSet<string>? bootTweaks)
     {
         var (plan, planName) = ReadPowerPlan();
         // In the WDDM 2.7 caps Hags reads, bit 0 is "supported" (its Scheduling) and bit 1
