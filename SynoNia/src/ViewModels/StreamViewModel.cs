@@ -15,11 +15,6 @@ using SynoNia.Core.Studio;
 using SynoNia.Services;
 using SynoNia.Streaming;
 using SynoNia.Streaming.Twitch;
-using FfmpegFound = SynoNia.Streaming.FfmpegInfo;
-using WpfKeyStates = System.Windows.Input.KeyStates;
-using WpfKeyboard = System.Windows.Input.Keyboard;
-using WpfKeyboardKey = System.Windows.Input.Key;
-using WpfModifierKeys = System.Windows.Input.ModifierKeys;
 
 namespace SynoNia.ViewModels;
 
@@ -722,7 +717,7 @@ public partial class StreamViewModel : ObservableObject, IDisposable
     /// the cores the games run on to the games), AMF on an AMD GPU, CPU x264
     /// last because it is the only one that spends real cores.
     /// </summary>
-    private void BuildEncoders(FfmpegFound? info)
+    private void BuildEncoders(FfmpegInfo? info)
     {
         // Rebuilding keeps the encoder picked on the page. A saved encoder counts only if the user
         // once chose it explicitly; otherwise the best listed one wins.
